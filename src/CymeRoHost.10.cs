@@ -4,16 +4,36 @@
  * SymbolTradeInfo.Create derives the dollar-per-lot fields, and PairVolumeCalc carries the
  * SymbolTradeInfo for both legs.
  */
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 internal sealed partial class CymeRoHost
 {
 
-    private sealed partial record Mt5RaceWinner;
+    private sealed record Mt5RaceWinner(object Api, string Host, int Port);
     /// <summary>
     /// The API object is typed as object, so callers must cast it to use it.
     /// </summary>
     private sealed record Mt4RaceWinner(object Api, string Host, int Port);
+    /// <summary>A queued command line; Type is the routing type, which may differ from the line's own.</summary>
+    private sealed record AsyncJob(string Line, string? RequestId, string Type);
+    /// <summary>Address is "host:port"; PingMs is -1 when the endpoint did not answer.</summary>
+    private sealed record ProbedEndpoint(string Address, string Host, int Port, int PingMs);
+    private sealed class AccountLane
+    {
+        public readonly ConcurrentQueue<AsyncJob> Rt = new();
+        public readonly ConcurrentQueue<AsyncJob> Data = new();
+        public readonly AutoResetEvent Signal = new(false);
+        public volatile bool Stopped;
+        public int ThreadStarted;
+    }
+    private sealed class PushState
+    {
+        public long LastReadMs;
+        public long LastPushMs;
+        public double LastBid;
+        public double LastAsk;
+    }
     private sealed class ConnectStageBox
     {
         public string Stage = "start";
@@ -37,8 +57,8 @@ internal sealed partial class CymeRoHost
         double? RecommendedVolumeA,
         double HedgeBalancePct,
         double? SpreadSensitivityPct,
-        SymbolTradeInfo InfoA,
-        SymbolTradeInfo InfoB);
+        SymbolTradeInfo? InfoA,
+        SymbolTradeInfo? InfoB);
 
     private sealed record SymbolTradeInfo(
         string Symbol,

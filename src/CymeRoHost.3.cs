@@ -16,7 +16,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using OtcTrader.MtApi2;
 
 internal sealed partial class CymeRoHost
 {
@@ -466,6 +465,14 @@ internal sealed partial class CymeRoHost
             Thread.Sleep(120);
         }
         try { return Convert.ToBoolean(pi.GetValue(api) ?? false); } catch { return false; }
+    }
+
+    /// <summary>Calls a public parameterless Disconnect at once; every error is swallowed.</summary>
+    private static void TryDisconnect(object? api)
+    {
+        if (api is null) return;
+        try { Refl.Method(api.GetType(), "Disconnect", Type.EmptyTypes)?.Invoke(api, null); }
+        catch { }
     }
 
     /// <summary>

@@ -18,6 +18,86 @@ using Microsoft.Data.Sqlite;
 
 internal sealed partial class CymeRoHost
 {
+    /// <summary>One MT4 order client per quote client, dropped with the quote client.</summary>
+    private static readonly ConditionalWeakTable<object, object> Mt4OrderClientCache = new();
+
+    /// <summary>
+    /// The member of an enum named "Ns.Type, Assembly", ignoring case; an unknown member gives the
+    /// enum value of fallback, and an unknown type gives fallback itself.
+    /// </summary>
+    private static object EnumValue(string typeName, string member, int fallback)
+    {
+        var type = ResolveTypeAq(typeName);
+        if (type is not { IsEnum: true })
+            return fallback;
+        try
+        {
+            return Enum.Parse(type, member, ignoreCase: true);
+        }
+        catch
+        {
+            return Enum.ToObject(type, fallback);
+        }
+    }
+
+    /// <summary>Good-till-cancelled expiration for MT5 OrderSend/OrderModify; null when the type is missing.</summary>
+    private static object? CreateMt5ExpirationGtc()
+    {
+        var type = ResolveType("MicroQUAVERIANet2", "mtapi.mt5.Expiration");
+        if (type == null)
+            return null;
+        var expiration = Activator.CreateInstance(type);
+        type.GetProperty("Type")?.SetValue(expiration, EnumValue("mtapi.mt5.ExpirationType, MicroQUAVERIANet2", "GTC", 0));
+        return expiration;
+    }
+
+    /// <summary>
+    /// A library result as JSON-safe values: primitives, text, enum names and dates as they are,
+    /// lists as lists and objects as their public properties. It never throws, because the trade
+    /// it describes has already happened.
+    /// </summary>
+    private static object? ToPlain(object? value) => ToPlain(value, 0);
+
+    private static object? ToPlain(object? value, int depth)
+    {
+        try
+        {
+            switch (value)
+            {
+                case null:
+                    return null;
+                case Enum e:
+                    return e.ToString();
+                case double d:
+                    return double.IsFinite(d) ? d : null;
+                case float f:
+                    return float.IsFinite(f) ? f : null;
+                case string or bool or decimal or DateTime or DateTimeOffset:
+                    return value;
+            }
+
+            var type = value.GetType();
+            if (type.IsPrimitive)
+                return value;
+            if (depth > 4)
+                return value.ToString();
+            if (value is System.Collections.IEnumerable items)
+                return items.Cast<object?>().Select(x => ToPlain(x, depth + 1)).ToList();
+            var plain = new Dictionary<string, object?>();
+            foreach (var p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            {
+                if (p.GetIndexParameters().Length == 0)
+                    plain[p.Name] = ToPlain(GetMemberValue(value, p.Name), depth + 1);
+            }
+
+            return plain;
+        }
+        catch
+        {
+            return value?.ToString();
+        }
+    }
+
     /// <summary>
     /// Places a new order. MT4 sessions are handed off whole before any symbol work. For MT5 the
     /// symbol is resolved and subscribed, a missing price is taken from a quote for market orders,

@@ -529,6 +529,16 @@ internal sealed partial class CymeRoHost
         return key == 0 ? -1 : key;
     }
 
+    /// <summary>Adds each order of source whose dedup key is not yet in seen.</summary>
+    private static void MergeMt4ClosedOrders(ref List<object> merged, HashSet<long> seen, object? source)
+    {
+        foreach (var order in EnumerateOrders(source))
+        {
+            if (seen.Add(ResolveMt4HistoryKey(order)))
+                merged.Add(order);
+        }
+    }
+
     private bool DownloadMt4HistoryRange(
         object quoteClient,
         DateTime from,

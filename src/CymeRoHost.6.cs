@@ -268,7 +268,7 @@ internal sealed partial class CymeRoHost
             // Network fetching is allowed only when the SQLite history for the account is not
             // warm. An empty accountId is passed when none is given.
             bool allowNetworkFetch = !SessionHistoryCache.IsSqliteWarm(accountId ?? "", 180);
-            data = CollectMt4HistoryOrders(session, days: 180, allowNetworkFetch: allowNetworkFetch, accountId: accountId, cancel: cancel);
+            data = CollectMt4HistoryOrders(session, days: 180, useDedicatedClient: allowNetworkFetch, accountId: accountId, cancel: cancel);
         }
 
         int cashflowRecordCount = 0;

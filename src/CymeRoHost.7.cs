@@ -21,7 +21,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Data.Sqlite;
-using CymeRo;
 
 #pragma warning disable IDE0060, IDE0079, CS0618
 
@@ -55,7 +54,7 @@ internal sealed partial class CymeRoHost
             }
             // On a key miss the terminal is read, and the result is stored at the next step so
             // later requests hit the lookup above.
-            if (!TryMt4QuoteRead(s.Api, resolved, out var b, out var a, allowCachedFallback: true))
+            if (!TryMt4QuoteRead(s.Api, resolved, out var b, out var a, fast: true))
             {
                 return Error("quote unavailable for " + raw);
             }
@@ -121,7 +120,7 @@ internal sealed partial class CymeRoHost
                     var cacheKey = aid + ":" + resolved;
                     if (!TryMt4QuoteCache(cacheKey, out var b, out var a))
                     {
-                        if (!TryMt4QuoteRead(s.Api, resolved, out b, out a, allowCachedFallback: true))
+                        if (!TryMt4QuoteRead(s.Api, resolved, out b, out a, fast: true))
                         {
                             // A symbol with no quote is skipped, so the quotes list can be shorter
                             // than the request.
@@ -214,7 +213,7 @@ internal sealed partial class CymeRoHost
         if (session.Platform == "MT4")
         {
             resolved = ResolveMt4TradeSymbol(session.Api, symbol);
-            if (TryMt4QuoteRead(session.Api, resolved, out bid, out ask, allowCachedFallback: true))
+            if (TryMt4QuoteRead(session.Api, resolved, out bid, out ask, fast: true))
             {
                 mid = (bid + ask) / 2.0;
                 return true;
@@ -689,8 +688,8 @@ internal sealed partial class CymeRoHost
         var seen = new HashSet<long>();
         foreach (var step in new[]
         {
-            ("download-direct", new Func<List<object>>(() => Mt4BarsDownloadDirect(quoteClient, symbol, timeframe, count))),
-            ("request-history", new Func<List<object>>(() => Mt4BarsRequestHistory(quoteClient, symbol, timeframe, count)))
+            ("download-direct", new Func<List<object>>(() => Mt4DownloadDirectBars(quoteClient, symbol, timeframe, count, anchor))),
+            ("request-history", new Func<List<object>>(() => Mt4RequestHistorySyncBars(quoteClient, symbol, timeframe, count, anchor)))
         })
         {
             var chunk = InvokeWithTimeoutBars(step.Item2, 0);

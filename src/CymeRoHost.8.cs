@@ -27,6 +27,9 @@ using Microsoft.Win32;
 
 internal sealed partial class CymeRoHost
 {
+    // Ostatnie notowania MT4 wg klucza konto:symbol, z czasem odczytu (TickCount64).
+    private static readonly ConcurrentDictionary<string, (double Bid, double Ask, long Tick)> _mt4QuoteCache = new();
+
     // MT5: stronicowane historiczne pobranie (server-time bars)
     private static List<object> Mt5PageHistory(
         object api, string symbol, string timeframe, int count, DateTime to, DateTime deadlineUtc)

@@ -753,6 +753,158 @@ internal sealed partial class CymeRoHost
         return (host, OptionalInt(account, "port") ?? port);
     }
 
+    /// <summary>A trimmed non-blank string field, else null.</summary>
+    private static string? OptionalString(JsonElement o, string name)
+    {
+        if (o.ValueKind != JsonValueKind.Object || !o.TryGetProperty(name, out var el) || el.ValueKind != JsonValueKind.String)
+            return null;
+        var s = el.GetString()?.Trim();
+        return string.IsNullOrWhiteSpace(s) ? null : s;
+    }
+
+    /// <summary>An integer field given as a number or as numeric text, else null.</summary>
+    private static int? OptionalInt(JsonElement o, string name)
+    {
+        if (o.ValueKind != JsonValueKind.Object || !o.TryGetProperty(name, out var el))
+            return null;
+        if (el.ValueKind == JsonValueKind.Number && el.TryGetInt32(out var n))
+            return n;
+        if (el.ValueKind == JsonValueKind.String && int.TryParse(el.GetString()?.Trim(), out n))
+            return n;
+        return null;
+    }
+
+    /// <summary>
+    /// Appends in call order, which is the try order. A blank host, a port outside 1..65535 or a
+    /// host:port already listed is skipped.
+    /// </summary>
+    private static void AddEndpoint(List<MtEndpoint> list, string host, int port, string source)
+    {
+        host = (host ?? "").Trim();
+        if (host.Length == 0 || port < 1 || port > 65535)
+            return;
+        if (list.Any(e => e.Host == host && e.Port == port))
+            return;
+        list.Add(new MtEndpoint(host, port, source));
+    }
+
+    /// <summary>"host:port" gives both parts; a missing or bad port gives defaultPort.</summary>
+    private static (string Host, int Port) SplitHostPort(string value, int defaultPort)
+    {
+        var s = (value ?? "").Trim();
+        var colon = s.LastIndexOf(':');
+        // A bare IPv6 literal has several colons and no port.
+        if (colon <= 0 || (s.IndexOf(':') != colon && !s.StartsWith('[')))
+            return (s.Trim('[', ']'), defaultPort);
+        var host = s[..colon].Trim().Trim('[', ']');
+        return int.TryParse(s[(colon + 1)..], out var port) && port is > 0 and <= 65535
+            ? (host, port)
+            : (host, defaultPort);
+    }
+
+    /// <summary>
+    /// True for an IP literal or a dotted DNS name; false for server display names such as
+    /// "Broker-Demo" and for blanks.
+    /// </summary>
+    private static bool LooksLikeNetworkHost(string host)
+    {
+        var h = (host ?? "").Trim();
+        if (h.Length == 0)
+            return false;
+        if (System.Net.IPAddress.TryParse(h, out var ip))
+            return ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 || h.Count(c => c == '.') == 3;
+        var tld = h[(h.LastIndexOf('.') + 1)..];
+        return h.Contains('.') && Uri.CheckHostName(h) == UriHostNameType.Dns && tld.Length >= 2 && tld.All(char.IsLetter);
+    }
+
+    /// <summary>
+    /// The server name itself, then its company part (before '-') without Demo/Live/Real and
+    /// trailing digits; "Broker-Live3" gives "Broker-Live3" and "Broker".
+    /// </summary>
+    private static IEnumerable<string> Mt4BrokerSearchTerms(string server)
+    {
+        var s = (server ?? "").Trim();
+        if (s.Length == 0)
+            yield break;
+        yield return s;
+        var company = System.Text.RegularExpressions.Regex.Replace(s.Split('-')[0], @"(?i)\b(demo|live|real)\b", " ");
+        company = company.TrimEnd(' ', '0', '1', '2', '3', '4', '5', '6', '7', '8', '9').Trim();
+        if (company.Any(char.IsLetter) && !string.Equals(company, s, StringComparison.OrdinalIgnoreCase))
+            yield return company;
+    }
+
+    /// <summary>
+    /// Asks the MT4 library's broker search for term and yields the access addresses of the servers
+    /// that match the requested one (443 when an address has no port). Any failure yields nothing.
+    /// </summary>
+    private IEnumerable<MtEndpoint> SearchMt4BrokerEndpoints(string term, string server)
+    {
+        var found = new List<MtEndpoint>();
+        try
+        {
+            var search = Refl.Method(_mt4BrokerType, "Search", typeof(string));
+            if (search?.Invoke(null, new object[] { term }) is not IEnumerable results)
+                return found;
+            foreach (var result in results)
+            {
+                var name = GetMemberValue(result, "Name")?.ToString() ?? "";
+                var match = ServerNameIsSpecific(server)
+                    ? ServerNameMatches(name, server, server)
+                    : NormalizeServerName(name).Contains(NormalizeServerName(server), StringComparison.Ordinal);
+                if (!match || GetMemberValue(result, "Access") is not IEnumerable addresses)
+                    continue;
+                foreach (var address in addresses)
+                {
+                    var (host, port) = SplitHostPort(address?.ToString() ?? "", 443);
+                    AddEndpoint(found, host, port, "broker-search:" + name);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine($"[connect_mt4] broker search {term}: {FriendlyError(ex)}");
+        }
+        return found;
+    }
+
+    /// <summary>Every servers.dat below root; a missing folder or an I/O error gives nothing.</summary>
+    private static IEnumerable<string> FindServersDatUnder(string root)
+    {
+        try
+        {
+            if (!Directory.Exists(root))
+                return Array.Empty<string>();
+            var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, MatchCasing = MatchCasing.CaseInsensitive };
+            return Directory.EnumerateFiles(root, "servers.dat", options).ToList();
+        }
+        catch
+        {
+            return Array.Empty<string>();
+        }
+    }
+
+    /// <summary>True when the name points at one server ("Broker-Live3"), false for a bare broker name.</summary>
+    private static bool ServerNameIsSpecific(string requested)
+    {
+        var s = (requested ?? "").Trim();
+        return s.Length > 0 && (s.Contains('-') || char.IsDigit(s[^1])
+            || System.Text.RegularExpressions.Regex.IsMatch(s, @"(?i)(demo|live|real)"));
+    }
+
+    /// <summary>Equal ignoring case, or equal once both are normalized.</summary>
+    private static bool ServerNameMatches(string found, string wanted, string requested)
+    {
+        if (string.IsNullOrWhiteSpace(found))
+            return false;
+        var f = NormalizeServerName(found);
+        return string.Equals(found.Trim(), (wanted ?? "").Trim(), StringComparison.OrdinalIgnoreCase)
+            || (f.Length > 0 && (f == NormalizeServerName(wanted) || f == NormalizeServerName(requested)));
+    }
+
+    /// <summary>Lower case without spaces or punctuation: "Broker - Live 3" gives "brokerlive3".</summary>
+    private static string NormalizeServerName(string name)
+        => new string((name ?? "").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+
     /// <summary>
     /// Yields the non-blank string entries of onlineAccess; a missing or non-array value yields
     /// nothing. JsonElement.TryGetProperty throws when the account is not a JSON object, so account

@@ -16,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Security.Cryptography;
 
 internal sealed partial class CymeRoHost
@@ -77,6 +78,12 @@ internal sealed partial class CymeRoHost
     /// Applied per PushSub request: only the first 40 names of one request are added.
     /// </summary>
     private const int PushMaxSymbols = 40;
+    // Quote pushes: each symbol is read at most every PushSampleMs, an unchanged quote is re-sent
+    // after PushKeepaliveMs, and no two pushes of a symbol come closer than PushMinIntervalMs.
+    private const int PushSampleMs = 300;
+    private const int PushKeepaliveMs = 5000;
+    private const int PushMinIntervalMs = 250;
+    private const int PosSampleMs = 1000;
     private const int Mt4QuoteCacheMs = 350;
     private const int Mt4QuoteFastRetryMs = 250;
     private const int Mt4QuoteFastWaitMs = 1800;
@@ -139,7 +146,7 @@ internal sealed partial class CymeRoHost
         _staWorker = new Thread(StaWorkerLoop) { IsBackground = true, Name = "CymeRo-STA-Worker" };
         // The apartment state must be set before Start, because a started thread's apartment can
         // no longer be changed.
-        _staWorker.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) _staWorker.SetApartmentState(ApartmentState.STA);
         _staWorker.Start();
 
         // Defaults to two data workers. QUAVERIA_DATA_LANES is clamped to 1..4, so "0" gives 1 and "9"
@@ -156,7 +163,7 @@ internal sealed partial class CymeRoHost
                 Name = $"CymeRo-Data-Worker-{i + 1}",
             };
             // Data workers are STA as well, matching the main worker for the calls they make.
-            lane.SetApartmentState(ApartmentState.STA);
+            if (OperatingSystem.IsWindows()) lane.SetApartmentState(ApartmentState.STA);
             lane.Start();
             _dataWorkers[i] = lane;
         }
@@ -533,7 +540,7 @@ internal sealed partial class CymeRoHost
             IsBackground = true,
             Name = "CymeRo-Lane-" + accountId,
         };
-        t.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) t.SetApartmentState(ApartmentState.STA);
         t.Start();
     }
 
@@ -623,6 +630,38 @@ internal sealed partial class CymeRoHost
                 }
             }
         }
+    }
+
+    /// <summary>The success envelope; data may carry its own error field, so "ok" decides.</summary>
+    private static object Ok(object? data) => new Dictionary<string, object?> { ["ok"] = true, ["data"] = data };
+
+    private static object Error(string message) => new Dictionary<string, object?> { ["ok"] = false, ["error"] = message };
+
+    /// <summary>The innermost message under reflection and task wrappers, in the library's own words.</summary>
+    private static string FriendlyError(Exception ex)
+    {
+        while (ex is TargetInvocationException or AggregateException && ex.InnerException != null)
+            ex = ex.InnerException;
+        return ex.Message;
+    }
+
+    /// <summary>Throws for a blank or unknown account id, so handlers can use the result directly.</summary>
+    private SessionHandle Session(string? accountId)
+    {
+        if (string.IsNullOrWhiteSpace(accountId) || !_sessions.TryGetValue(accountId, out var session))
+            throw new InvalidOperationException("未登录");
+        return session;
+    }
+
+    /// <summary>
+    /// A JSON integer clamped to min..max; a missing, null or non-integer value gives def.
+    /// </summary>
+    private static int JsonIntOrDefault(JsonElement o, string name, int def, int min = int.MinValue, int max = int.MaxValue)
+    {
+        if (o.ValueKind != JsonValueKind.Object || !o.TryGetProperty(name, out var el)
+            || el.ValueKind != JsonValueKind.Number || !el.TryGetInt64(out var v))
+            return def;
+        return (int)Math.Clamp(v, min, max);
     }
 
     /// <summary>

@@ -22,6 +22,13 @@ using System.Text.Json.Nodes;
 
 internal sealed partial class CymeRoHost
 {
+    /// <summary>ISO codes that make a six-letter name a currency pair.</summary>
+    private static readonly HashSet<string> ForexCurrencies = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "EUR", "USD", "GBP", "JPY", "CHF", "AUD", "CAD", "NZD",
+        "SEK", "NOK", "DKK", "SGD", "HKD", "CNH", "MXN", "ZAR", "TRY", "PLN",
+    };
+
     /// <summary>
     /// Rounds to the nearest multiple of step, then to two decimals to drop floating noise; for
     /// example volume 0.127 with step 0.01 gives 12.7, rounded to 13 steps, so 0.13.
@@ -732,6 +739,17 @@ internal sealed partial class CymeRoHost
             if (!string.IsNullOrWhiteSpace(name))
                 set.Add(name.Trim());
         }
+    }
+
+    /// <summary>Adds every name ExtractSymbolNames finds; a source that fails while enumerating adds what it gave.</summary>
+    private static void CollectSymbolsFromValue(object? value, HashSet<string> set)
+    {
+        try
+        {
+            foreach (var name in ExtractSymbolNames(value))
+                set.Add(name);
+        }
+        catch { }
     }
 
     /// <summary>

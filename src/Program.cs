@@ -637,6 +637,33 @@ internal sealed partial class CymeRoHost
         return outList;
     }
 
+    // 自愈：每一轮全部接入点重试之前的等待（毫秒）；用完即放弃。
+    private static readonly int[] SELF_HEAL_DELAYS_MS = { 500, 2000, 5000, 10000, 20000 };
+
+    /// <summary>IP literals are dialled before names that need a DNS lookup.</summary>
+    private static int Mt4HostPriority(string host) => System.Net.IPAddress.TryParse(host, out _) ? 0 : 1;
+
+    /// <summary>The usual MT4 access ports in order: 443, 4433, 1950, 700, then any other.</summary>
+    private static int Mt4PortPriority(int port) => port switch { 443 => 0, 4433 => 1, 1950 => 2, 700 => 3, _ => 4 };
+
+    /// <summary>
+    /// Where the address came from, most trusted first; a ":dns" expansion ranks with its base.
+    /// </summary>
+    private static int Mt4SourcePriority(string source)
+    {
+        var s = (source ?? "").Split(':')[0];
+        return s switch
+        {
+            "host-field" => 0,
+            "input" => 1,
+            "broker-search" => 2,
+            "online-access" => 3,
+            "host-alt-port" => 4,
+            "input-fallback" => 5,
+            _ => 6,
+        };
+    }
+
     // MT4 接入点排序：依次按主机、端口、来源的优先级。
     private static System.Collections.Generic.List<MtEndpoint> PrioritizeMt4Endpoints(System.Collections.Generic.List<MtEndpoint> endpoints)
     {

@@ -16,7 +16,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 
-namespace CymeRo;
 
 internal sealed partial class CymeRoHost
 {

@@ -22,7 +22,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 
-namespace CymeRo;
 
 internal sealed partial class CymeRoHost
 {
@@ -727,16 +726,16 @@ internal sealed partial class CymeRoHost
                 $"[calc_volume] tick missing {symbolA}/{symbolB} infoA={infoA is not null} infoB={infoB is not null} " +
                 $"resolvedA={infoA?.Symbol ?? "-"} resolvedB={infoB?.Symbol ?? "-"}");
             return new PairVolumeCalc(
-                volumeB: fallback,
-                tickResolved: false,
-                rawVolumeB: fallback,
-                clampedToMin: false,
-                clampedToMax: false,
-                recommendedVolumeA: null,
-                hedgeBalancePct: 0.0,
-                spreadSensitivityPct: null,
-                infoA: infoA,
-                infoB: infoB);
+                VolumeB: fallback,
+                DollarNeutral: false,
+                RawVolumeB: fallback,
+                ClampedToMin: false,
+                ClampedToMax: false,
+                RecommendedVolumeA: null,
+                HedgeBalancePct: 0.0,
+                SpreadSensitivityPct: null,
+                InfoA: infoA,
+                InfoB: infoB);
         }
 
         // Python: dpl_ratio = dpl_a / dpl_b → dpl_b = dpl_a / ratio, Vol_B = V_A × ratio × HVR
@@ -846,17 +845,17 @@ internal sealed partial class CymeRoHost
         // of 0 is reported as null.
         double rounded = Math.Round(volumeB, 2);
         return new PairVolumeCalc(
-            volumeB: rounded,
-            tickResolved: true,
-            rawVolumeB: Math.Round(rawVolumeB, 6),
-            clampedToMin: clampedMin,
-            clampedToMax: clampedMax,
-            recommendedVolumeA: recommendedVolumeA,
-            hedgeBalancePct: Math.Round(hedgeBalancePct, 1),
-            spreadSensitivityPct: spreadSensitivityPct is > 0
+            VolumeB: rounded,
+            DollarNeutral: true,
+            RawVolumeB: Math.Round(rawVolumeB, 6),
+            ClampedToMin: clampedMin,
+            ClampedToMax: clampedMax,
+            RecommendedVolumeA: recommendedVolumeA,
+            HedgeBalancePct: Math.Round(hedgeBalancePct, 1),
+            SpreadSensitivityPct: spreadSensitivityPct is > 0
                 ? Math.Round(spreadSensitivityPct.Value, 1)
                 : null,
-            infoA: infoA,
-            infoB: infoB);
+            InfoA: infoA,
+            InfoB: infoB);
     }
 }

@@ -9,7 +9,6 @@
  */
 using System.Reflection;
 
-namespace QUAVERIA;
 
 /// <summary>Account-info helpers: MT5 cashflow/profit scanning, typed member readers,
 /// and date formatting.</summary>
@@ -241,6 +240,23 @@ internal sealed partial class CymeRoHost
         if (action is 2 or 3 or 6 or 7) return true;
         if (string.IsNullOrWhiteSpace(symbol)) return true;
         return IsCashflowComment(comment);
+    }
+
+    /// <summary>Public instance property, else field, by exact name; null for a null target or a missing or throwing member.</summary>
+    private static object? GetMemberValue(object? target, string name) => Refl.GetMemberValue(target, name);
+
+    /// <summary>Like GetMemberValue but reads properties only.</summary>
+    private static object? GetPropertyValue(object? target, string name)
+    {
+        try
+        {
+            return target?.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .FirstOrDefault(p => p.Name == name && p.GetIndexParameters().Length == 0)?.GetValue(target);
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     private static double? ReadNumericMember(object target, params string[] names)

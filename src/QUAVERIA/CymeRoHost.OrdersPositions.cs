@@ -9,7 +9,6 @@
  */
 using System.Reflection;
 
-namespace QUAVERIA;
 
 /// <summary>Orders & positions: MT4/MT5 position, pending-order and history-order
 /// enumeration + mapping.</summary>
@@ -386,7 +385,7 @@ internal sealed partial class CymeRoHost
         // days is clamped to 1..365 before fetching, so 0 becomes 1 and 1000 becomes 365, and the
         // Math.Max below never changes the value.
         var daysClamped = Math.Clamp(days, 1, 365);
-        var all = CollectMt4HistoryOrders(session, daysClamped, closedOnly: false, accountId, cancel, out fetchOk);
+        var all = CollectMt4HistoryOrders(session, daysClamped, useDedicatedClient: false, accountId, cancel, out fetchOk);
         cancel.ThrowIfCancellationRequested();
         var cutoff = DateTime.UtcNow.AddDays(-Math.Max(1, daysClamped));
         var result = new List<Dictionary<string, object?>>();
