@@ -1,0 +1,301 @@
+/*
+ * Stand-in for the broker's MT5 client library: the members the bridge reaches, doing the work
+ * against the stand-in broker (stubs/Shared) — a TCP link to the access point, the book's accounts
+ * and symbols, prices that move with time, and a ledger of orders, history and deals.
+ */
+using System.Collections;
+using System.Text.Json;
+using BrokerStandIn;
+
+namespace mtapi.mt5;
+
+public enum OrderType { Buy, Sell, BuyLimit, SellLimit, BuyStop, SellStop }
+
+public enum FillPolicy { Any }
+
+public enum TradeType { Transfer }
+
+public enum PlacedType { Manually }
+
+public enum ExpirationType { GTC, Specified }
+
+/// <summary>When a pending order expires; GTC keeps it until it is cancelled.</summary>
+public class Expiration
+{
+    public ExpirationType Type { get; set; }
+    public DateTime Time { get; set; }
+}
+
+public class MT5API
+{
+    private readonly string _password;
+    private readonly AccessPoint _link = new();
+    private Ledger? _ledger;
+
+    public MT5API(ulong login, string password, string host, int port)
+    {
+        User = login;
+        _password = password;
+        Host = host;
+        Port = port;
+    }
+
+    public ulong User { get; }
+    public string Host { get; }
+    public int Port { get; }
+    public int ConnectTimeout { get; set; } = 30000;
+    public bool Connected => _link.Connected;
+    public DateTime ServerTime => Book.Current.ServerNow;
+
+    /// <summary>Dials the access point, then logs in with the book's credentials; either failure throws.</summary>
+    public void Connect()
+    {
+        _link.Open(Host, Port, ConnectTimeout);
+        try
+        {
+            _ledger = Ledger.For(Book.Current.Authenticate("MT5", (long)User, _password));
+            _link.Up();
+        }
+        catch
+        {
+            _link.Close();
+            throw;
+        }
+    }
+
+    public void Disconnect() => _link.Close();
+
+    internal Ledger Trading
+    {
+        get
+        {
+            _link.Require();
+            return _ledger!;
+        }
+    }
+
+    public double AccountBalance => Trading.Balance;
+    public double AccountEquity => Trading.Equity;
+    public double AccountProfit => Trading.Floating;
+    public double AccountMargin => Trading.Margin;
+    public double AccountFreeMargin => Trading.FreeMargin;
+    public int AccountLeverage => Trading.Account.Leverage;
+    public string AccountCurrency => Trading.Account.Currency;
+    public DateTime AccountRegistration => Trading.Account.DepositDate;
+
+    public SymbolCollection Symbols
+    {
+        get
+        {
+            _link.Require();
+            return new SymbolCollection(Book.Current.Symbols.Select(s => new SymbolInfo(s)).ToList());
+        }
+    }
+
+    public void Subscribe(string symbol) => _link.Require();
+
+    /// <summary>The current bid and ask; null for a name the book lacks.</summary>
+    public Quote? GetQuote(string symbol)
+    {
+        _link.Require();
+        var s = Book.Current.Symbol(symbol);
+        var now = DateTime.UtcNow;
+        return s == null ? null : new Quote { Bid = Market.Bid(s, now), Ask = Market.Ask(s, now), Time = ServerTime };
+    }
+
+    public Order[] GetOpenedOrders() => Trading.Open().Select(Order.From).ToArray();
+
+    public Order? GetOpenedOrder(long ticket) => Trading.Find(ticket) is { } o ? Order.From(o) : null;
+
+    public Order OrderSend(string symbol, double volume, double price, OrderType type, double sl, double tp, ulong deviation,
+        string comment, long magic, FillPolicy fillPolicy, TradeType tradeType, double stopLimitPrice,
+        Expiration? expiration, long closeByTicket, PlacedType placedType)
+        => Order.From(Trading.Place(symbol, (int)type, volume, price, sl, tp, comment, magic));
+
+    public Order OrderClose(long ticket, string symbol, double price, double volume, OrderType type, ulong deviation,
+        FillPolicy fillPolicy, long expertId, string comment, long closeByTicket, PlacedType placedType)
+        => Order.From(Trading.Close(ticket, price));
+
+    public Order OrderModify(long ticket, string symbol, double volume, double price, OrderType type, double sl, double tp,
+        long magic, double stopLimitPrice, Expiration? expiration, string comment)
+        => Order.From(Trading.Modify(ticket, sl, tp, price));
+
+    /// <summary>Closed trades whose close time lies in [from, to].</summary>
+    public Order[] DownloadOrderHistory(DateTime from, DateTime to)
+        => Trading.History(from, to).Where(o => o.Kind <= 5).Select(Order.From).ToArray();
+
+    public DealInfo[] GetDeals() => Trading.Deals().Select(DealInfo.From).ToArray();
+
+    /// <summary>Bars from the first of the month through the end of the given day, oldest first.</summary>
+    public Bar[] DownloadQuoteHistoryMonth(string symbol, int year, int month, int day, int timeframe)
+    {
+        _link.Require();
+        var s = Book.Current.Symbol(symbol);
+        if (s == null) return Array.Empty<Bar>();
+        var from = new DateTime(year, month, 1);
+        var to = new DateTime(year, month, day).AddDays(1).AddTicks(-1);
+        return Market.Bars(s, timeframe, from, to).Select(b => new Bar
+        {
+            Time = b.Time, Open = b.Open, High = b.High, Low = b.Low, Close = b.Close,
+        }).ToArray();
+    }
+
+    /// <summary>
+    /// Reads the stand-in's own plain server list (a JSON array of {name, access[]}, as in the
+    /// book), not a terminal's binary file.
+    /// </summary>
+    public static ServerRecord[] LoadServersDat(string path)
+    {
+        var servers = JsonSerializer.Deserialize<List<BookServer>>(File.ReadAllText(path), Book.Json) ?? new();
+        return servers.Select(s => new ServerRecord
+        {
+            ServerInfo = new ServerInfo { ServerName = s.Name },
+            Accesses = new[] { new AccessGroup { Addresses = s.Access.Select(a => new AccessAddress { Address = a }).ToArray() } },
+        }).ToArray();
+    }
+}
+
+/// <summary>Cancels pending orders of a connected client.</summary>
+public class OrderClientSafe
+{
+    private readonly MT5API _api;
+
+    public OrderClientSafe(MT5API api) => _api = api;
+
+    public void OrderDelete(long ticket, OrderType type, string symbol, double volume, double price) => _api.Trading.Delete(ticket);
+}
+
+public class SymbolCollection : IEnumerable<SymbolInfo>
+{
+    private readonly List<SymbolInfo> _items;
+
+    internal SymbolCollection(List<SymbolInfo> items) => _items = items;
+
+    public string[] Names => _items.Select(s => s.Name).ToArray();
+
+    public SymbolInfo? GetInfo(string symbol)
+        => _items.FirstOrDefault(s => string.Equals(s.Name, symbol?.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    public IEnumerator<SymbolInfo> GetEnumerator() => _items.GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+public class SymbolInfo
+{
+    internal SymbolInfo(BookSymbol s)
+    {
+        Name = s.Name;
+        Digits = s.Digits;
+        Point = Math.Pow(10, -s.Digits);
+        TickValue = s.TickValue;
+        TickSize = s.TickSize;
+        ContractSize = s.ContractSize;
+        VolumeStep = s.VolumeStep;
+        VolumeMin = s.VolumeMin;
+        SwapLong = s.SwapLong;
+        SwapShort = s.SwapShort;
+        SwapMode = s.SwapMode;
+        SwapRollover3Days = s.SwapRollover3Days;
+    }
+
+    public string Name { get; }
+    public int Digits { get; }
+    public double Point { get; }
+    public double TickValue { get; }
+    public double TickSize { get; }
+    public double ContractSize { get; }
+    public double VolumeStep { get; }
+    public double VolumeMin { get; }
+    public double SwapLong { get; }
+    public double SwapShort { get; }
+    public int SwapMode { get; }
+    public int SwapRollover3Days { get; }
+}
+
+public class Quote
+{
+    public double Bid { get; set; }
+    public double Ask { get; set; }
+    public DateTime Time { get; set; }
+}
+
+public class Bar
+{
+    public DateTime Time { get; set; }
+    public double Open { get; set; }
+    public double High { get; set; }
+    public double Low { get; set; }
+    public double Close { get; set; }
+}
+
+public class Order
+{
+    public long Ticket { get; set; }
+    public string Symbol { get; set; } = "";
+    public OrderType OrderType { get; set; }
+    public double Lots { get; set; }
+    public double OpenPrice { get; set; }
+    public double ClosePrice { get; set; }
+    public double StopLoss { get; set; }
+    public double TakeProfit { get; set; }
+    public double Profit { get; set; }
+    public double Commission { get; set; }
+    public double Swap { get; set; }
+    public string Comment { get; set; } = "";
+    public long ExpertId { get; set; }
+    public DateTime OpenTime { get; set; }
+    public DateTime CloseTime { get; set; }
+    public DateTime Expiration { get; set; }
+
+    internal static Order From(TradeRecord o) => new()
+    {
+        Ticket = o.Ticket, Symbol = o.Symbol, OrderType = (OrderType)o.Kind, Lots = o.Lots, OpenPrice = o.OpenPrice,
+        ClosePrice = o.ClosePrice, StopLoss = o.StopLoss, TakeProfit = o.TakeProfit, Profit = o.Profit,
+        Comment = o.Comment, ExpertId = o.Magic, OpenTime = o.OpenTime, CloseTime = o.CloseTime, Expiration = o.Expiration,
+    };
+}
+
+public class DealInfo
+{
+    public long Deal { get; set; }
+    public long Order { get; set; }
+    public long PositionId { get; set; }
+    public string Symbol { get; set; } = "";
+    public int Action { get; set; }
+    public int Entry { get; set; }
+    public double Volume { get; set; }
+    public double Price { get; set; }
+    public double Profit { get; set; }
+    public double Commission { get; set; }
+    public double Swap { get; set; }
+    public DateTime Time { get; set; }
+    public string Comment { get; set; } = "";
+
+    internal static DealInfo From(DealRecord d) => new()
+    {
+        Deal = d.Deal, Order = d.Order, PositionId = d.PositionId, Symbol = d.Symbol, Action = d.Action, Entry = d.Entry,
+        Volume = d.Volume, Price = d.Price, Profit = d.Profit, Time = d.Time, Comment = d.Comment,
+    };
+}
+
+public class ServerRecord
+{
+    public ServerInfo ServerInfo { get; set; } = new();
+    public AccessGroup[] Accesses { get; set; } = Array.Empty<AccessGroup>();
+}
+
+public class ServerInfo
+{
+    public string ServerName { get; set; } = "";
+}
+
+public class AccessGroup
+{
+    public AccessAddress[] Addresses { get; set; } = Array.Empty<AccessAddress>();
+}
+
+public class AccessAddress
+{
+    public string Address { get; set; } = "";
+}
