@@ -632,15 +632,15 @@ internal sealed partial class CymeRoHost
                 }
 
                 var resolvedShown = lastResolved.Trim().TrimEnd('.');
-                // The anchor cut for MT4 is applied here, after the fetch. The MT5 branch passes
-                // the anchor to Mt5PageHistory instead.
+                // The anchor cut is applied after the fetch on both branches: MT5 pages whole
+                // days from the anchor, so its first page also holds the anchor day's later bars.
                 bars = FilterBarsBefore(bars, anchor);
                 return (bars, resolvedShown, null);
             }
 
             var api = session.Api;
             var mt5Resolved = Mt5ResolveSymbol(api, raw) ?? raw;
-            var mt5Bars = Mt5FetchBarsBefore(api, mt5Resolved, timeframe, count, anchor);
+            var mt5Bars = FilterBarsBefore(Mt5FetchBarsBefore(api, mt5Resolved, timeframe, count, anchor), anchor);
             return (mt5Bars, mt5Resolved, null);
         }
         catch (Exception ex)

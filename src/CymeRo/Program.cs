@@ -342,10 +342,11 @@ internal sealed partial class CymeRoHost
             WaitPositionsDrain(api, isMt5: true, TimeSpan.FromSeconds(12));
         }
 
-        // Closed count is taken from the positions that remain
-        int remain = Mt5GetPositions(api).Count;
-        // The closed count is the starting count minus every position still open on the account,
-        // floored at zero. For example, 5 targeted positions with 2 remaining report 3 closed.
+        // Closed count is taken from the targeted positions that remain
+        int remain = Mt5GetPositions(api).Count(p => positions.Any(t => Equals(t.GetValueOrDefault("ticket"), p.GetValueOrDefault("ticket"))));
+        // The closed count is the starting count minus the targeted positions still open, floored
+        // at zero, so positions the symbol filter left out do not count. For example, 5 targeted
+        // positions with 2 remaining report 3 closed.
         int closedCount = Math.Max(0, positions.Count - remain);
         Console.Error.WriteLine($"[order_close_all] MT5 mode={mode} launched={launchedTickets.Count} closed≈{closedCount} remain={remain} fail={failures.Count}");
 
@@ -455,9 +456,9 @@ internal sealed partial class CymeRoHost
         if (async is not null && launched.Count > 0)
             WaitPositionsDrain(quoteClient, isMt5: false, TimeSpan.FromSeconds(12));
 
-        // As in the MT5 path, closed is the starting count minus all positions still open, and
-        // errors is capped at 12 while failed keeps the full count.
-        int remain = Mt4GetPositions(quoteClient).Count;
+        // As in the MT5 path, closed is the starting count minus the targeted positions still
+        // open, and errors is capped at 12 while failed keeps the full count.
+        int remain = Mt4GetPositions(quoteClient).Count(p => positions.Any(t => Equals(t.GetValueOrDefault("ticket"), p.GetValueOrDefault("ticket"))));
         int closedCount = Math.Max(0, positions.Count - remain);
         Console.Error.WriteLine($"[order_close_all] MT4 mode={mode} launched={launched.Count} closed≈{closedCount} remain={remain} fail={failures.Count}");
 
