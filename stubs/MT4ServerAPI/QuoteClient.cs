@@ -21,90 +21,19 @@ public class QuoteHistoryEventArgs : EventArgs
     public Bar[] Bars { get; set; } = Array.Empty<Bar>();
 }
 
-public class QuoteClient
+public class QuoteClient : Terminal
 {
-    private readonly string _password;
-    private readonly AccessPoint _link = new();
-    private Ledger? _ledger;
-
     public QuoteClient(int login, string password, string host, int port)
-    {
-        User = login;
-        _password = password;
-        Host = host;
-        Port = port;
-    }
+        : base(login, password, host, port, "MT4") => User = login;
 
     public int User { get; }
-    public string Host { get; }
-    public int Port { get; }
-    public int ConnectTimeout { get; set; } = 30000;
-    public bool Connected => _link.Connected;
-    public DateTime ServerTime => Book.Current.ServerNow;
 
     /// <summary>Raised with bars as history arrives, and with a one-bar batch dated 1970-01-01 when it ends.</summary>
     public event QuoteHistoryEventHandler? OnQuoteHistory;
 
-    /// <summary>Dials the access point, then logs in with the book's credentials; either failure throws.</summary>
-    public void Connect()
-    {
-        _link.Open(Host, Port, ConnectTimeout);
-        try
-        {
-            _ledger = Ledger.For(Book.Current.Authenticate("MT4", User, _password));
-            _link.Up();
-        }
-        catch
-        {
-            _link.Close();
-            throw;
-        }
-    }
+    public string[] Symbols => Catalog.Select(s => s.Name).ToArray();
 
-    public void Disconnect() => _link.Close();
-
-    internal Ledger Trading
-    {
-        get
-        {
-            _link.Require();
-            return _ledger!;
-        }
-    }
-
-    public double AccountBalance => Trading.Balance;
-    public double AccountEquity => Trading.Equity;
-    public double AccountProfit => Trading.Floating;
-    public double AccountMargin => Trading.Margin;
-    public double AccountFreeMargin => Trading.FreeMargin;
-    public int AccountLeverage => Trading.Account.Leverage;
-    public string AccountCurrency => Trading.Account.Currency;
-
-    public string[] Symbols
-    {
-        get
-        {
-            _link.Require();
-            return Book.Current.Symbols.Select(s => s.Name).ToArray();
-        }
-    }
-
-    public void Subscribe(string symbol) => _link.Require();
-
-    /// <summary>The current bid and ask; null for a name the book lacks.</summary>
-    public Quote? GetQuote(string symbol)
-    {
-        _link.Require();
-        var s = Book.Current.Symbol(symbol);
-        var now = DateTime.UtcNow;
-        return s == null ? null : new Quote { Bid = Market.Bid(s, now), Ask = Market.Ask(s, now), Time = ServerTime };
-    }
-
-    public SymbolInfo? GetSymbolInfo(string symbol)
-    {
-        _link.Require();
-        return Book.Current.Symbol(symbol) is { } s ? new SymbolInfo(s) : null;
-    }
+    public SymbolInfo? GetSymbolInfo(string symbol) => Symbol(symbol) is { } s ? new SymbolInfo(s) : null;
 
     public Order[] GetOpenedOrders() => Trading.Open().Select(Order.From).ToArray();
 
@@ -123,7 +52,7 @@ public class QuoteClient
     public Bar[] DownloadQuoteHistory(string symbol, Timeframe timeframe, DateTime from, int count)
     {
         var bars = History(symbol, timeframe, from, count);
-        Raise(Bar.EndMarker);
+        Raise(EndMarker);
         return bars;
     }
 
@@ -132,19 +61,17 @@ public class QuoteClient
     {
         var bars = History(symbol, timeframe, from, count);
         if (bars.Length > 0) Raise(bars);
-        Raise(Bar.EndMarker);
+        Raise(EndMarker);
     }
+
+    private static Bar[] EndMarker => new[] { new Bar { Time = new DateTime(1970, 1, 1) } };
 
     private Bar[] History(string symbol, Timeframe timeframe, DateTime from, int count)
     {
-        _link.Require();
-        var s = Book.Current.Symbol(symbol);
+        var s = Symbol(symbol);
         if (s == null) return Array.Empty<Bar>();
         var bars = Market.Bars(s, (int)timeframe, from, DateTime.MaxValue);
-        return (count > 0 ? bars.Take(count) : bars).Select(b => new Bar
-        {
-            Time = b.Time, Open = b.Open, High = b.High, Low = b.Low, Close = b.Close,
-        }).ToArray();
+        return (count > 0 ? bars.Take(count) : bars).Select(Bar.From).ToArray();
     }
 
     private void Raise(Bar[] bars) => OnQuoteHistory?.Invoke(this, new QuoteHistoryEventArgs { Bars = bars });
@@ -190,53 +117,8 @@ public class BrokerServer
     public string[] Access { get; set; } = Array.Empty<string>();
 }
 
-public class SymbolInfo
-{
-    internal SymbolInfo(BookSymbol s)
-    {
-        Digits = s.Digits;
-        Point = Math.Pow(10, -s.Digits);
-        TickValue = s.TickValue;
-        TickSize = s.TickSize;
-        ContractSize = s.ContractSize;
-        VolumeStep = s.VolumeStep;
-        VolumeMin = s.VolumeMin;
-        SwapLong = s.SwapLong;
-        SwapShort = s.SwapShort;
-        SwapMode = s.SwapMode;
-        SwapRollover3Days = s.SwapRollover3Days;
-    }
 
-    public int Digits { get; }
-    public double Point { get; }
-    public double TickValue { get; }
-    public double TickSize { get; }
-    public double ContractSize { get; }
-    public double VolumeStep { get; }
-    public double VolumeMin { get; }
-    public double SwapLong { get; }
-    public double SwapShort { get; }
-    public int SwapMode { get; }
-    public int SwapRollover3Days { get; }
-}
 
-public class Quote
-{
-    public double Bid { get; set; }
-    public double Ask { get; set; }
-    public DateTime Time { get; set; }
-}
-
-public class Bar
-{
-    internal static Bar[] EndMarker => new[] { new Bar { Time = new DateTime(1970, 1, 1) } };
-
-    public DateTime Time { get; set; }
-    public double Open { get; set; }
-    public double High { get; set; }
-    public double Low { get; set; }
-    public double Close { get; set; }
-}
 
 public class Order
 {

@@ -17,91 +17,23 @@ public enum TradeType { Transfer }
 
 public enum PlacedType { Manually }
 
-public enum ExpirationType { GTC, Specified }
+public enum ExpirationType { GTC }
 
 /// <summary>When a pending order expires; GTC keeps it until it is cancelled.</summary>
 public class Expiration
 {
     public ExpirationType Type { get; set; }
-    public DateTime Time { get; set; }
 }
 
-public class MT5API
+public class MT5API : Terminal
 {
-    private readonly string _password;
-    private readonly AccessPoint _link = new();
-    private Ledger? _ledger;
-
     public MT5API(ulong login, string password, string host, int port)
-    {
-        User = login;
-        _password = password;
-        Host = host;
-        Port = port;
-    }
+        : base((long)login, password, host, port, "MT5") => User = login;
 
     public ulong User { get; }
-    public string Host { get; }
-    public int Port { get; }
-    public int ConnectTimeout { get; set; } = 30000;
-    public bool Connected => _link.Connected;
-    public DateTime ServerTime => Book.Current.ServerNow;
-
-    /// <summary>Dials the access point, then logs in with the book's credentials; either failure throws.</summary>
-    public void Connect()
-    {
-        _link.Open(Host, Port, ConnectTimeout);
-        try
-        {
-            _ledger = Ledger.For(Book.Current.Authenticate("MT5", (long)User, _password));
-            _link.Up();
-        }
-        catch
-        {
-            _link.Close();
-            throw;
-        }
-    }
-
-    public void Disconnect() => _link.Close();
-
-    internal Ledger Trading
-    {
-        get
-        {
-            _link.Require();
-            return _ledger!;
-        }
-    }
-
-    public double AccountBalance => Trading.Balance;
-    public double AccountEquity => Trading.Equity;
-    public double AccountProfit => Trading.Floating;
-    public double AccountMargin => Trading.Margin;
-    public double AccountFreeMargin => Trading.FreeMargin;
-    public int AccountLeverage => Trading.Account.Leverage;
-    public string AccountCurrency => Trading.Account.Currency;
     public DateTime AccountRegistration => Trading.Account.DepositDate;
 
-    public SymbolCollection Symbols
-    {
-        get
-        {
-            _link.Require();
-            return new SymbolCollection(Book.Current.Symbols.Select(s => new SymbolInfo(s)).ToList());
-        }
-    }
-
-    public void Subscribe(string symbol) => _link.Require();
-
-    /// <summary>The current bid and ask; null for a name the book lacks.</summary>
-    public Quote? GetQuote(string symbol)
-    {
-        _link.Require();
-        var s = Book.Current.Symbol(symbol);
-        var now = DateTime.UtcNow;
-        return s == null ? null : new Quote { Bid = Market.Bid(s, now), Ask = Market.Ask(s, now), Time = ServerTime };
-    }
+    public SymbolCollection Symbols => new(Catalog.Select(s => new SymbolInfo(s)).ToList());
 
     public Order[] GetOpenedOrders() => Trading.Open().Select(Order.From).ToArray();
 
@@ -129,15 +61,11 @@ public class MT5API
     /// <summary>Bars from the first of the month through the end of the given day, oldest first.</summary>
     public Bar[] DownloadQuoteHistoryMonth(string symbol, int year, int month, int day, int timeframe)
     {
-        _link.Require();
-        var s = Book.Current.Symbol(symbol);
+        var s = Symbol(symbol);
         if (s == null) return Array.Empty<Bar>();
         var from = new DateTime(year, month, 1);
         var to = new DateTime(year, month, day).AddDays(1).AddTicks(-1);
-        return Market.Bars(s, timeframe, from, to).Select(b => new Bar
-        {
-            Time = b.Time, Open = b.Open, High = b.High, Low = b.Low, Close = b.Close,
-        }).ToArray();
+        return Market.Bars(s, timeframe, from, to).Select(Bar.From).ToArray();
     }
 
     /// <summary>
@@ -181,53 +109,8 @@ public class SymbolCollection : IEnumerable<SymbolInfo>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public class SymbolInfo
-{
-    internal SymbolInfo(BookSymbol s)
-    {
-        Name = s.Name;
-        Digits = s.Digits;
-        Point = Math.Pow(10, -s.Digits);
-        TickValue = s.TickValue;
-        TickSize = s.TickSize;
-        ContractSize = s.ContractSize;
-        VolumeStep = s.VolumeStep;
-        VolumeMin = s.VolumeMin;
-        SwapLong = s.SwapLong;
-        SwapShort = s.SwapShort;
-        SwapMode = s.SwapMode;
-        SwapRollover3Days = s.SwapRollover3Days;
-    }
 
-    public string Name { get; }
-    public int Digits { get; }
-    public double Point { get; }
-    public double TickValue { get; }
-    public double TickSize { get; }
-    public double ContractSize { get; }
-    public double VolumeStep { get; }
-    public double VolumeMin { get; }
-    public double SwapLong { get; }
-    public double SwapShort { get; }
-    public int SwapMode { get; }
-    public int SwapRollover3Days { get; }
-}
 
-public class Quote
-{
-    public double Bid { get; set; }
-    public double Ask { get; set; }
-    public DateTime Time { get; set; }
-}
-
-public class Bar
-{
-    public DateTime Time { get; set; }
-    public double Open { get; set; }
-    public double High { get; set; }
-    public double Low { get; set; }
-    public double Close { get; set; }
-}
 
 public class Order
 {
