@@ -20,12 +20,16 @@ public sealed class Bridge : IDisposable
     private readonly ConcurrentDictionary<string, JsonElement> _replies = new();
     private readonly List<JsonElement> _lines = new();
     private readonly object _gate = new();
+    private readonly bool _ownsDataHome;
     private int _nextId;
 
-    public string DataHome { get; } = Directory.CreateTempSubdirectory("cymero-test-").FullName;
+    public string DataHome { get; }
 
-    public Bridge(IDictionary<string, string>? environment = null)
+    /// <summary>Starts the program; dataHome is kept when given (a second run over the same SQLite file), else a fresh one is made and removed.</summary>
+    public Bridge(IDictionary<string, string>? environment = null, string? dataHome = null)
     {
+        _ownsDataHome = dataHome == null;
+        DataHome = dataHome ?? Directory.CreateTempSubdirectory("cymero-test-").FullName;
         var dll = typeof(Bridge).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "CymeRoDll").Value!;
         var start = new ProcessStartInfo("dotnet", $"\"{dll}\"")
         {
@@ -141,7 +145,8 @@ public sealed class Bridge : IDisposable
         }
         catch { }
         _process.Dispose();
-        try { Directory.Delete(DataHome, true); } catch { }
+        if (_ownsDataHome)
+            try { Directory.Delete(DataHome, true); } catch { }
     }
 }
 

@@ -23,7 +23,7 @@ public sealed class BrokerWorld : IDisposable
     public string Folder { get; } = Directory.CreateTempSubdirectory("cymero-book-").FullName;
     public DateTime DepositDate { get; } = DateTime.UtcNow.Date.AddDays(-30).AddHours(9);
 
-    public BrokerWorld(bool serversDat = false)
+    public BrokerWorld(bool serversDat = false, string? dataHome = null)
     {
         var template = typeof(BrokerWorld).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BrokerBook").Value!;
         var book = JsonNode.Parse(File.ReadAllText(template))!.AsObject();
@@ -39,7 +39,7 @@ public sealed class BrokerWorld : IDisposable
             File.WriteAllText(Path.Combine(Folder, "servers.dat"), book["servers"]!.ToJsonString());
             environment["PAIRS_TRADING_ROOT"] = Folder;
         }
-        Bridge = new Bridge(environment);
+        Bridge = new Bridge(environment, dataHome);
     }
 
     public JsonElement Book => JsonDocument.Parse(File.ReadAllText(Path.Combine(Folder, "broker.json"))).RootElement;

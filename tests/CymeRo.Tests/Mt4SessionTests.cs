@@ -48,6 +48,16 @@ public sealed class Mt4SessionTests
     }
 
     [Fact]
+    public void OnlyTheLastConnectedAccountStays()
+    {
+        using var world = new BrokerWorld();
+        world.ConnectMt5();
+        world.ConnectMt4();
+        Assert.Equal(new[] { "acc4" }, world.Bridge.Ok(new { type = "status" }).GetProperty("sessions").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal("未登录", world.Bridge.Error(new { type = "get_positions", accountId = "acc5" }));
+    }
+
+    [Fact]
     public void ServerTimeStatusAndDisconnect()
     {
         using var world = new BrokerWorld();

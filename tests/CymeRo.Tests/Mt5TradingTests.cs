@@ -165,6 +165,34 @@ public sealed class Mt5TradingTests
     }
 
     [Fact]
+    public void StoredHistoryOutlivesTheProgramAndAnswersBeforeAnyConnect()
+    {
+        var dataHome = Directory.CreateTempSubdirectory("cymero-store-").FullName;
+        try
+        {
+            long ticket;
+            using (var world = new BrokerWorld(dataHome: dataHome))
+            {
+                world.ConnectMt5();
+                ticket = Send(world.Bridge, "GBPUSD", "SELL");
+                world.Bridge.Ok(new { type = "order_close", close = new { accountId = "acc5", ticket, symbol = "GBPUSD", volume = 0.1, side = "SELL" } });
+                Assert.False(world.Bridge.Ok(new { type = "get_history_orders", accountId = "acc5" }).GetProperty("fromCache").GetBoolean());
+            }
+
+            using var again = new Bridge(dataHome: dataHome);
+            var stored = again.Ok(new { type = "get_history_orders", accountId = "acc5", days = 60 });
+            Assert.True(stored.GetProperty("fromCache").GetBoolean());
+            Assert.Equal(90, stored.GetProperty("storedDays").GetInt32());
+            Assert.Equal(ticket, Assert.Single(stored.GetProperty("orders").EnumerateArray()).GetProperty("ticket").GetInt64());
+            Assert.Equal("未登录", again.Error(new { type = "get_history_orders", accountId = "acc5", days = 120 }));
+        }
+        finally
+        {
+            Directory.Delete(dataHome, true);
+        }
+    }
+
+    [Fact]
     public void CashflowTotalsTheDepositAndClosedProfitAndIsStored()
     {
         using var world = new BrokerWorld();

@@ -43,6 +43,15 @@ public sealed class WithoutBrokerTests : IClassFixture<WithoutBrokerTests.Progra
     }
 
     [Fact]
+    public void WorkerAndCacheSettingsAreClampedToTheirRanges()
+    {
+        using var bridge = new Bridge(new Dictionary<string, string> { ["QUAVERIA_DATA_LANES"] = "9", ["QUAVERIA_HISTORY_DB_TTL_HOURS"] = "500" });
+        var stats = bridge.Ok(new { type = "stats" });
+        Assert.Equal(4, stats.GetProperty("dataWorkers").GetInt32());
+        Assert.Equal(168, stats.GetProperty("historyDb").GetProperty("ttlHours").GetInt32());
+    }
+
+    [Fact]
     public void ShieldRefusesEveryKeyAndLockReportsItShut()
     {
         Assert.Equal("shield_unlock missing key_b64", _bridge.Error(new { type = "shield_unlock" }));
