@@ -143,6 +143,6 @@ public class Order
     {
         Ticket = (int)o.Ticket, Symbol = o.Symbol, Type = (Op)o.Kind, Lots = o.Lots, OpenPrice = o.OpenPrice,
         ClosePrice = o.ClosePrice, StopLoss = o.StopLoss, TakeProfit = o.TakeProfit, Profit = o.Profit,
-        Comment = o.Comment, MagicNumber = (int)o.Magic, OpenTime = o.OpenTime, CloseTime = o.CloseTime, Expiration = o.Expiration,
+        Comment = o.Comment, MagicNumber = (int)o.Magic, OpenTime = o.OpenTime, CloseTime = o.CloseTime,
     };
 }

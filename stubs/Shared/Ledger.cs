@@ -24,7 +24,6 @@ internal sealed class TradeRecord
     public long Magic;
     public DateTime OpenTime;
     public DateTime CloseTime;
-    public DateTime Expiration;
 
     public bool IsBuy => Kind % 2 == 0;
     public bool IsMarket => Kind is 0 or 1;

@@ -135,7 +135,7 @@ public class Order
     {
         Ticket = o.Ticket, Symbol = o.Symbol, OrderType = (OrderType)o.Kind, Lots = o.Lots, OpenPrice = o.OpenPrice,
         ClosePrice = o.ClosePrice, StopLoss = o.StopLoss, TakeProfit = o.TakeProfit, Profit = o.Profit,
-        Comment = o.Comment, ExpertId = o.Magic, OpenTime = o.OpenTime, CloseTime = o.CloseTime, Expiration = o.Expiration,
+        Comment = o.Comment, ExpertId = o.Magic, OpenTime = o.OpenTime, CloseTime = o.CloseTime,
     };
 }
 
