@@ -35,17 +35,20 @@ internal static class Refl
         if (target == null) return null;
         try
         {
-            var t = target.GetType();
-            var p = t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .FirstOrDefault(x => x.Name == name && x.GetIndexParameters().Length == 0);
+            var p = Property(target.GetType(), name);
             if (p != null) return p.GetValue(target);
-            return t.GetField(name, BindingFlags.Public | BindingFlags.Instance)?.GetValue(target);
+            return target.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance)?.GetValue(target);
         }
         catch
         {
             return null;
         }
     }
+
+    /// <summary>Public instance, non-indexed property of exactly that name.</summary>
+    public static PropertyInfo? Property(Type t, string name)
+        => t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            .FirstOrDefault(p => p.Name == name && p.GetIndexParameters().Length == 0);
 
     public static MethodInfo? ZeroArgMethodIgnoreCase(Type t, string name)
         => t.GetMethods(BindingFlags.Public | BindingFlags.Instance)

@@ -343,7 +343,7 @@ internal sealed partial class CymeRoHost
         }
 
         // Closed count is taken from the targeted positions that remain
-        int remain = Mt5GetPositions(api).Count(p => positions.Any(t => Equals(t.GetValueOrDefault("ticket"), p.GetValueOrDefault("ticket"))));
+        int remain = StillOpen(positions, Mt5GetPositions(api));
         // The closed count is the starting count minus the targeted positions still open, floored
         // at zero, so positions the symbol filter left out do not count. For example, 5 targeted
         // positions with 2 remaining report 3 closed.
@@ -458,7 +458,7 @@ internal sealed partial class CymeRoHost
 
         // As in the MT5 path, closed is the starting count minus the targeted positions still
         // open, and errors is capped at 12 while failed keeps the full count.
-        int remain = Mt4GetPositions(quoteClient).Count(p => positions.Any(t => Equals(t.GetValueOrDefault("ticket"), p.GetValueOrDefault("ticket"))));
+        int remain = StillOpen(positions, Mt4GetPositions(quoteClient));
         int closedCount = Math.Max(0, positions.Count - remain);
         Console.Error.WriteLine($"[order_close_all] MT4 mode={mode} launched={launched.Count} closed≈{closedCount} remain={remain} fail={failures.Count}");
 
@@ -474,6 +474,10 @@ internal sealed partial class CymeRoHost
             errors = failures.Take(12).ToList(),
         });
     }
+
+    /// <summary>How many of the targeted positions are still among the open ones, matched by ticket.</summary>
+    private static int StillOpen(List<Dictionary<string, object?>> targeted, List<Dictionary<string, object?>> open)
+        => open.Count(p => targeted.Any(t => Equals(t.GetValueOrDefault("ticket"), p.GetValueOrDefault("ticket"))));
 
     /// <summary>
     /// Sleeps 180 ms before each check, so even an empty account costs one sleep. A 12-second

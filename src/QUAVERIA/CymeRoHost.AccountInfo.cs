@@ -250,8 +250,7 @@ internal sealed partial class CymeRoHost
     {
         try
         {
-            return target?.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .FirstOrDefault(p => p.Name == name && p.GetIndexParameters().Length == 0)?.GetValue(target);
+            return target == null ? null : Refl.Property(target.GetType(), name)?.GetValue(target);
         }
         catch
         {
