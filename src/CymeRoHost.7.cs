@@ -608,7 +608,9 @@ internal sealed partial class CymeRoHost
 
     /// <summary>
     /// Fetches bars older than anchor. There is no minimum, and an empty series comes back with a
-    /// null error; only exceptions set the error.
+    /// null error; only exceptions set the error. Both fetchers cut at the anchor before keeping
+    /// the newest count bars: MT4 downloads reach past the anchor, and MT5 pages whole days from
+    /// it, so later bars would otherwise crowd out the older ones asked for.
     /// </summary>
     private static (BarSeries series, string resolved, string? error) FetchOneSymbolBefore(
         SessionHandle session, string raw, string timeframe, int count, DateTime anchor)
@@ -632,15 +634,12 @@ internal sealed partial class CymeRoHost
                 }
 
                 var resolvedShown = lastResolved.Trim().TrimEnd('.');
-                // The anchor cut is applied after the fetch on both branches: MT5 pages whole
-                // days from the anchor, so its first page also holds the anchor day's later bars.
-                bars = FilterBarsBefore(bars, anchor);
                 return (bars, resolvedShown, null);
             }
 
             var api = session.Api;
             var mt5Resolved = Mt5ResolveSymbol(api, raw) ?? raw;
-            var mt5Bars = FilterBarsBefore(Mt5FetchBarsBefore(api, mt5Resolved, timeframe, count, anchor), anchor);
+            var mt5Bars = Mt5FetchBarsBefore(api, mt5Resolved, timeframe, count, anchor);
             return (mt5Bars, mt5Resolved, null);
         }
         catch (Exception ex)
@@ -713,7 +712,7 @@ internal sealed partial class CymeRoHost
             }
         }
 
-        return ExtractOhlc(aggregate, count, timeframe);
+        return TrimBarSeries(FilterBarsBefore(ExtractOhlc(aggregate, int.MaxValue, timeframe), anchor), count, timeframe);
     }
 
     /// <summary>
@@ -724,7 +723,7 @@ internal sealed partial class CymeRoHost
         TryInvoke(api, "Subscribe", symbol);
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(18);
         var chunk = Mt5PageHistory(api, symbol, timeframe, count, anchor, deadline);
-        return ExtractOhlc(chunk, count, timeframe);
+        return TrimBarSeries(FilterBarsBefore(ExtractOhlc(chunk, int.MaxValue, timeframe), anchor), count, timeframe);
     }
 
     /// <summary>

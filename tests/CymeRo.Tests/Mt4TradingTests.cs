@@ -156,11 +156,16 @@ public sealed class Mt4TradingTests
         Assert.Equal(3, batch.GetProperty("symbolsScanned").GetInt32());
         Assert.Equal(60, batch.GetProperty("priceMap").GetProperty("XAUUSD").GetArrayLength());
 
-        var until = DateTimeOffset.UtcNow.AddHours(world.Book.GetProperty("serverUtcOffsetHours").GetDouble()).AddHours(-3).ToUnixTimeSeconds();
-        var before = bridge.Ok(new { type = "get_rate_before", accountId = "acc4", symbol = "XAUUSD", timeframe = "M15", count = 100, untilTime = until });
-        var beforeTimes = before.GetProperty("times").EnumerateArray().Select(t => t.GetInt64()).ToList();
-        Assert.InRange(beforeTimes.Count, 30, 100);
-        Assert.All(beforeTimes, t => Assert.True(t < until));
-        Assert.InRange(beforeTimes.Last(), until - 900, until - 1);
+        // A chart pages back from its oldest bar, each page ending just before the previous one.
+        var until = times.First();
+        for (var page = 0; page < 2; page++)
+        {
+            var before = bridge.Ok(new { type = "get_rate_before", accountId = "acc4", symbol = "EURUSD", timeframe = "M30", count = 100, untilTime = until });
+            var beforeTimes = before.GetProperty("times").EnumerateArray().Select(t => t.GetInt64()).ToList();
+            Assert.Equal(100, beforeTimes.Count);
+            Assert.All(beforeTimes, t => Assert.True(t < until));
+            Assert.Equal(until - 1800, beforeTimes.Last());
+            until = beforeTimes.First();
+        }
     }
 }

@@ -265,13 +265,19 @@ public sealed class Mt5TradingTests
     {
         using var world = new BrokerWorld();
         world.ConnectMt5();
-        var until = DateTimeOffset.UtcNow.AddHours(world.Book.GetProperty("serverUtcOffsetHours").GetDouble()).AddHours(-5).ToUnixTimeSeconds();
-        var before = world.Bridge.Ok(new { type = "get_rate_before", accountId = "acc5", symbol = "XAUUSD", timeframe = "M15", count = 300, untilTime = until });
-        var times = before.GetProperty("times").EnumerateArray().Select(t => t.GetInt64()).ToList();
-        Assert.NotEmpty(times);
-        Assert.All(times, t => Assert.True(t < until));
-        Assert.InRange(times.Last(), until - 900, until - 1);
-        Assert.Equal(times.First(), before.GetProperty("oldestTime").GetInt64());
+        var one = world.Bridge.Ok(new { type = "get_rate_one", accountId = "acc5", symbol = "XAUUSD", timeframe = "M15", count = 300 });
+        // A chart pages back from its oldest bar, each page ending just before the previous one.
+        var until = one.GetProperty("times").EnumerateArray().First().GetInt64();
+        for (var page = 0; page < 2; page++)
+        {
+            var before = world.Bridge.Ok(new { type = "get_rate_before", accountId = "acc5", symbol = "XAUUSD", timeframe = "M15", count = 300, untilTime = until });
+            var times = before.GetProperty("times").EnumerateArray().Select(t => t.GetInt64()).ToList();
+            Assert.Equal(300, times.Count);
+            Assert.All(times, t => Assert.True(t < until));
+            Assert.Equal(until - 900, times.Last());
+            Assert.Equal(times.First(), before.GetProperty("oldestTime").GetInt64());
+            until = times.First();
+        }
         Assert.Equal("untilTime is required.", world.Bridge.Error(new { type = "get_rate_before", accountId = "acc5", symbol = "XAUUSD" }));
     }
 }
