@@ -279,9 +279,9 @@ ON CONFLICT(account_id, ticket) DO UPDATE SET
             {
                 if (claimCoverage)
                 {
-                    // The cutoff is plain text compared as text against close_time, so it only
-                    // sorts by date for close times written with year, month and day in that
-                    // leading order.
+                    // The cutoff is plain text compared as text against close_time with '.' read
+                    // as '-', as the load filter does, so it sorts by date for close times written
+                    // with year, month and day in that leading order.
                     var cut = DateTime.UtcNow.AddDays(-syncDays).ToString("yyyy-MM-dd");
                     using var del = conn.CreateCommand();
                     del.Transaction = tx;
@@ -289,7 +289,7 @@ ON CONFLICT(account_id, ticket) DO UPDATE SET
                         @"DELETE FROM orders
 WHERE account_id=$id
   AND close_time IS NOT NULL
-  AND close_time < $cut";
+  AND REPLACE(close_time, '.', '-') < $cut";
                     del.Parameters.AddWithValue("$id", accountId);
                     del.Parameters.AddWithValue("$cut", cut);
                     del.ExecuteNonQuery();
@@ -639,7 +639,7 @@ internal static class HeavyWorkCancel
         if (string.IsNullOrWhiteSpace(accountId)) return;
         if (Tokens.TryGetValue(accountId, out var cts) && cts.Token == token)
         {
-            Tokens.TryRemove(accountId, out _);
+            Tokens.TryRemove(new KeyValuePair<string, CancellationTokenSource>(accountId, cts));
             try
             {
                 cts.Dispose();

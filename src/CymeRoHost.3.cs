@@ -492,10 +492,10 @@ internal sealed partial class CymeRoHost
     }
 
     /// <summary>
-    /// A simpler MT5 connect path. The server string goes straight to the constructor with
-    /// timeoutMs defaulting to 60000, and Connected is read once right after Connect with no
-    /// polling. Unlike ConnectMt5AccountResolved, it drops no other sessions and probes no
-    /// endpoints.
+    /// A simpler MT5 connect path. The server string is split into host and port (443 when it
+    /// names none) for the constructor, timeoutMs defaults to 60000, and Connected is read once
+    /// right after Connect with no polling. Unlike ConnectMt5AccountResolved, it drops no other
+    /// sessions and probes no endpoints; a session under the same id is disconnected first.
     /// </summary>
     private object ConnectMt5Account(JsonElement account)
     {
@@ -508,9 +508,10 @@ internal sealed partial class CymeRoHost
         var timeoutMs = JsonIntOrDefault(account, "timeoutMs", 60000);
         if (!ulong.TryParse(login, out var mtLogin)) return Error("MT5 login must be numeric.");
 
-        var api = Activator.CreateInstance(_mt5Type, mtLogin, password, server, timeoutMs)
-                  ?? throw new InvalidOperationException("Failed to create MT5API instance.");
-        Refl.Method(_mt5Type, "Connect", Type.EmptyTypes)?.Invoke(api, null);
+        var (host, port) = SplitHostPort(server, 443);
+        var api = CreateMt5Api(mtLogin, password, host, port, timeoutMs);
+        try { Refl.Method(_mt5Type, "Connect", Type.EmptyTypes)?.Invoke(api, null); }
+        catch { TryDisconnect(api); throw; }
         var connected = Convert.ToBoolean(_mt5Type.GetProperty("Connected")?.GetValue(api) ?? false);
         if (!connected)
         {
@@ -521,6 +522,7 @@ internal sealed partial class CymeRoHost
         var sid = account.TryGetProperty("accountId", out var idEl) && !string.IsNullOrWhiteSpace(idEl.GetString())
             ? idEl.GetString()!
             : $"{platform}:{server}:{login}";
+        if (_sessions.ContainsKey(sid)) DisconnectOne(sid);
         _sessions[sid] = new SessionHandle("MT5", api);
         _ = Task.Run(() => SymbolResolver.Prime(api, "MT5"));
         return Ok(new { accountId = sid, platform, server, login, connected });

@@ -515,8 +515,9 @@ internal sealed partial class CymeRoHost
         foreach (var ctor in orderClientType.GetConstructors())
         {
             var parameters = ctor.GetParameters();
-            // Constructor failures are swallowed so the next constructor can be tried; the method
-            // throws only when none yields an instance.
+            // Constructor and Init failures are swallowed so the next constructor can be tried, and
+            // an instance whose Init threw is not kept; the method throws only when none yields an
+            // instance.
             try
             {
                 if (parameters.Length == 1 && parameters[0].ParameterType.IsAssignableFrom(quoteType))
@@ -540,6 +541,7 @@ internal sealed partial class CymeRoHost
             }
             catch
             {
+                created = null;
             }
         }
 

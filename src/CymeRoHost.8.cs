@@ -180,7 +180,7 @@ internal sealed partial class CymeRoHost
     private static string Mt5BarName(string timeframe)
     {
         // The input is trimmed and upper-cased first, so " 1h " gives "H1"; a null timeframe and
-        // any unlisted value such as "H2" also give "H1", and "MN" becomes "MN1".
+        // any unlisted value such as "H2" also give "H1", and "MN" or "1MN" becomes "MN1".
         return (timeframe ?? "H1").Trim().ToUpperInvariant() switch
         {
             "M1" or "1M" => "M1",
@@ -191,7 +191,7 @@ internal sealed partial class CymeRoHost
             "4H" or "H4" => "H4",
             "D1" or "1D" => "D1",
             "W1" or "1W" => "W1",
-            "MN" or "MN1" => "MN1",
+            "MN" or "MN1" or "1MN" => "MN1",
             _ => "H1",
         };
     }

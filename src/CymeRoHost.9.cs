@@ -466,7 +466,7 @@ internal sealed partial class CymeRoHost
             "H4" or "4H" => "H4",
             "D1" or "1D" => "D1",
             "W1" or "1W" => "W1",
-            "MN" or "MN1" => "MN1",
+            "MN" or "MN1" or "1MN" => "MN1",
             _ => "H1"
         };
     }

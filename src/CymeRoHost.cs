@@ -576,10 +576,10 @@ internal sealed partial class CymeRoHost
             }
 
             // The lane exits when stopped, or once its session is gone and both queues are empty,
-            // and it removes its own registry entry.
+            // and it removes its own registry entry, never a newer lane made for the same account.
             if (lane.Stopped || (_sessions.ContainsKey(accountId) == false && lane.Rt.IsEmpty && lane.Data.IsEmpty))
             {
-                _accountLanes.TryRemove(accountId, out _);
+                _accountLanes.TryRemove(new KeyValuePair<string, AccountLane>(accountId, lane));
                 return;
             }
         }
@@ -591,9 +591,15 @@ internal sealed partial class CymeRoHost
         if (_accountLanes.TryRemove(accountId, out var lane))
         {
             // The loop checks Stopped before each dequeue, so jobs still queued are not run after
-            // this.
+            // this; each of them is answered here instead, as dropped heavy jobs are.
             lane.Stopped = true;
             lane.Signal.Set();
+            while (lane.Rt.TryDequeue(out var job) || lane.Data.TryDequeue(out job))
+            {
+                if (string.IsNullOrWhiteSpace(job.RequestId)) continue;
+                Write(Error("cancelled: account disconnected"), job.RequestId);
+                _completedRequestIds[job.RequestId!] = 1;
+            }
         }
     }
 

@@ -277,8 +277,8 @@ internal sealed partial class CymeRoHost
             // The first positive field wins, and the trailing 0.01 is the last resort.
             volumeStep = FirstPositiveDouble(
                 ToDouble(GetMemberValue(info, "VolumeStep")),
-                ToDouble(GetMemberValue(info, "MinVolume")),
                 ToDouble(GetMemberValue(info, "LotStep")),
+                ToDouble(GetMemberValue(info, "MinVolume")),
                 0.01) ?? 0.01;
             // When no minimum-volume field is positive, the minimum equals the step just resolved.
             volumeMin = FirstPositiveDouble(
@@ -359,14 +359,17 @@ internal sealed partial class CymeRoHost
         double refPrice = TrySymbolMidPrice(api, symbol, isMt4);
 
         double accountMove;
-        // A USD quote needs no price: 100000 × 0.00001 gives 1. Other quotes divide by the mid
-        // price; for example 100000 × 0.001 / 150 gives about 0.667.
+        // A USD quote needs no price: 100000 × 0.00001 gives 1. A USD base divides by the pair's
+        // mid price; for example 100000 × 0.001 / 150 gives about 0.667. A cross converts its
+        // quote currency through USD{quote} (divide) or {quote}USD (multiply).
         if (string.Equals(quote, "USD", StringComparison.OrdinalIgnoreCase))
             accountMove = cs * point.Value;
-        else if (string.Equals(quote, "JPY", StringComparison.OrdinalIgnoreCase) && refPrice > 0)
+        else if (string.Equals(n[..3], "USD", StringComparison.OrdinalIgnoreCase) && refPrice > 0)
             accountMove = cs * point.Value / refPrice;
-        else if (refPrice > 0)
+        else if ((refPrice = TrySymbolMidPrice(api, "USD" + quote, isMt4)) > 0)
             accountMove = cs * point.Value / refPrice;
+        else if ((refPrice = TrySymbolMidPrice(api, quote + "USD", isMt4)) > 0)
+            accountMove = cs * point.Value * refPrice;
         else
             return null;
 

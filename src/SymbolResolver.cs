@@ -43,9 +43,11 @@ internal static class SymbolResolver
             : CymeRoHost.CollectMt5Symbols(api);
         UpdateSnapshot(api, list);
         var st = States.GetOrAdd(api, _ => new State());
+        string top;
+        lock (st.Gate) top = string.Join(",", TopSuffixes(st, 4));
         Console.Error.WriteLine(
             $"[symbol-resolver] primed ({platform}): {list.Count} symbols, " +
-            $"suffixes=[{string.Join(",", TopSuffixes(st, 4))}]");
+            $"suffixes=[{top}]");
     }
 
     public static void UpdateSnapshot(object api, List<string> names)

@@ -472,14 +472,19 @@ internal sealed partial class CymeRoHost
             return;
 
         // Deals older than the cutoff or not buy/sell trades are dropped; deals with no time at
-        // all are kept.
+        // all are kept. A deal met again under the same ticket and time (the cached list and the
+        // monthly requests both return it) counts once.
         var byPosition = new Dictionary<long, List<object>>();
+        var dealTickets = new HashSet<(long, DateTime?)>();
         foreach (var d in fromCache)
         {
             if (d == null || !IsMt5TradeDeal(d))
                 continue;
             var dealTime = GetOrderCloseTime(d) ?? GetOrderOpenTime(d);
             if (dealTime.HasValue && dealTime.Value.ToUniversalTime() < cutoff.ToUniversalTime())
+                continue;
+            var dealTicket = Convert.ToInt64(GetMemberValue(d, "Deal") ?? GetMemberValue(d, "TicketNumber") ?? GetMemberValue(d, "Ticket") ?? 0L);
+            if (dealTicket > 0 && !dealTickets.Add((dealTicket, dealTime)))
                 continue;
 
             // The grouping key prefers position members, then order, ticket and deal members.

@@ -180,7 +180,7 @@ internal sealed partial class CymeRoHost
         object sellT = (object)EnumValue(
             "mtapi.mt5.OrderType, MicroQUAVERIANet2",
             "Sell",
-            0);
+            1);
 
         // Three close methods are looked up by name and parameter count. For each position the
         // order of preference is the 11-argument task method, then the 12-argument request method

@@ -58,8 +58,13 @@ public sealed class Mt5SessionTests
     {
         using var world = new BrokerWorld();
         world.ConnectMt5();
+        // Reads still queued on the account when it disconnects get an answer too.
+        var queued = new[] { "q1", "q2", "q3", "q4" };
+        foreach (var id in queued)
+            world.Bridge.SendRaw(JsonSerializer.Serialize(new { id, type = "get_rate_one", accountId = "acc5", symbol = "EURUSD", timeframe = "M1", count = 2000 }));
         var one = world.Bridge.Ok(new { type = "disconnect", accountId = "acc5" });
         Assert.True(one.GetProperty("disconnected").GetBoolean());
+        Assert.All(queued, id => world.Bridge.Reply(id, 10000));
         Assert.False(world.Bridge.Ok(new { type = "disconnect", accountId = "acc5" }).GetProperty("disconnected").GetBoolean());
         world.ConnectMt5("other");
         var all = world.Bridge.Ok(new { type = "disconnect" });
