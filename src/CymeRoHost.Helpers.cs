@@ -21,9 +21,6 @@ using System.Runtime.Loader;
 using System.Text;
 using System.Text.Json;
 
-// =================================================================
-// CymeRoHost.Helpers.cs
-// =================================================================
 internal sealed partial class CymeRoHost
 {
     /// <summary>
