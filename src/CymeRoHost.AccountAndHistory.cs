@@ -562,7 +562,7 @@ internal sealed partial class CymeRoHost
             // Prefers the overload sorted by close time. When that overload exists, the method
             // returns true right after it, even if no orders came back, and the ClosedOrders merge
             // below is skipped.
-            var sortType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.OrderSort");
+            var sortType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.OrderSort");
             if (sortType != null && _mt4QuoteClientType != null)
             {
                 var detailed = Refl.Method(_mt4QuoteClientType, "DownloadOrderHistory", typeof(DateTime), typeof(DateTime), sortType, typeof(bool));

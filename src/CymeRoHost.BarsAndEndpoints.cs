@@ -58,10 +58,10 @@ internal sealed partial class CymeRoHost
     /// </summary>
     private static List<double> Mt4DownloadDirect(object quoteClient, string symbol, string timeframe, int count)
     {
-        var timeframeType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Timeframe");
+        var timeframeType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Timeframe");
         if (timeframeType == null)
             return new List<double>();
-        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MicroQUAVERIANet1", Mt4TimeframeName(timeframe), 60);
+        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MT4ServerAPI", Mt4TimeframeName(timeframe), 60);
         var serverNow = ReadServerTime(quoteClient);
         var minutes = TimeframeToMinutes(timeframe);
         // Despite its name this counts days to look back, with a floor of 30. Example: count 500

@@ -166,19 +166,19 @@ internal sealed partial class CymeRoHost
     {
         // The enum arguments are built once, before the loop, and shared by every close request.
         object fp = (object)EnumValue(
-            "mtapi.mt5.FillPolicy, MicroQUAVERIANet2",
+            "mtapi.mt5.FillPolicy, mt5api",
             "Any",
             3);
         object placed = (object)EnumValue(
-            "mtapi.mt5.PlacedType, MicroQUAVERIANet2",
+            "mtapi.mt5.PlacedType, mt5api",
             "Manually",
             0);
         object buyT = (object)EnumValue(
-            "mtapi.mt5.OrderType, MicroQUAVERIANet2",
+            "mtapi.mt5.OrderType, mt5api",
             "Buy",
             0);
         object sellT = (object)EnumValue(
-            "mtapi.mt5.OrderType, MicroQUAVERIANet2",
+            "mtapi.mt5.OrderType, mt5api",
             "Sell",
             1);
 

@@ -364,7 +364,7 @@ internal sealed partial class CymeRoHost
     /// </summary>
     private static object CreateMt5Api(ulong login, string password, string host, int port, int timeoutMs)
     {
-        var type = ResolveType("MicroQUAVERIANet2", "mtapi.mt5.MT5API")
+        var type = ResolveType("mt5api", "mtapi.mt5.MT5API")
                    ?? throw new InvalidOperationException("API 程序集未解锁或 MT5 类型未找到（需要有效授权 shield_unlock）。");
         foreach (var ctor in type.GetConstructors())
         {

@@ -265,9 +265,9 @@ internal sealed partial class CymeRoHost
         // enum type cannot be resolved.
         var downloadAsync = Refl.Method(quoteClient.GetType(), "DownloadQuoteHistoryAsync");
         if (downloadAsync == null) return new List<object>();
-        var tfType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Timeframe");
+        var tfType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Timeframe");
         if (tfType == null) return new List<object>();
-        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MicroQUAVERIANet1", Mt4TimeframeName(timeframe), 60);
+        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MT4ServerAPI", Mt4TimeframeName(timeframe), 60);
         var serverTime = ReadServerTime(quoteClient);
         // The start reaches back far enough for count bars plus five days, but never less than 30
         // days: 500 H1 bars need 500*60/1440 = 20.8, which rounds up to 21, plus 5 makes 26, so 30
@@ -297,7 +297,7 @@ internal sealed partial class CymeRoHost
     // anchorBefore — punkt odniesienia zakresu; bez niego liczony od czasu serwera.
     private static List<object> Mt4RequestHistorySyncBars(object quoteClient, string symbol, string timeframe, int count, DateTime? anchorBefore = null)
     {
-        var handlerType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.QuoteHistoryEventHandler");
+        var handlerType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.QuoteHistoryEventHandler");
         var evt = quoteClient.GetType().GetEvent("OnQuoteHistory");
         var requestMethod = quoteClient.GetType().GetMethods()
             .FirstOrDefault(m => m.Name == "RequestQuoteHistory" && m.GetParameters().Length == 4);
@@ -305,9 +305,9 @@ internal sealed partial class CymeRoHost
         // request.
         if (handlerType == null || evt == null || requestMethod == null) return new List<object>();
 
-        var tfType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Timeframe");
+        var tfType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Timeframe");
         if (tfType == null) return new List<object>();
-        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MicroQUAVERIANet1", Mt4TimeframeName(timeframe), 60);
+        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MT4ServerAPI", Mt4TimeframeName(timeframe), 60);
         var tfMinutes = TimeframeToMinutes(timeframe);
         // Waits up to 1500 ms for the client to report a server time after the year 2000, so the
         // range is anchored on server time rather than a default value.
@@ -344,10 +344,10 @@ internal sealed partial class CymeRoHost
     // from = czas bazowy - count*tf; bary zbierane z wyniku i ze zdarzenia OnQuoteHistory.
     private static List<object> Mt4DownloadDirectBars(object quoteClient, string symbol, string timeframe, int count, DateTime? anchorBefore = null)
     {
-        var handlerType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.QuoteHistoryEventHandler");
+        var handlerType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.QuoteHistoryEventHandler");
         var evt = quoteClient.GetType().GetEvent("OnQuoteHistory");
         var dl = Refl.Method(quoteClient.GetType(), "DownloadQuoteHistory");
-        var tfType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Timeframe");
+        var tfType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Timeframe");
         // Logs which of the reflected pieces were found, then returns an empty list.
         if (handlerType == null || evt == null || dl == null || tfType == null)
         {
@@ -355,7 +355,7 @@ internal sealed partial class CymeRoHost
             return new List<object>();
         }
 
-        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MicroQUAVERIANet1", Mt4TimeframeName(timeframe), 60);
+        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MT4ServerAPI", Mt4TimeframeName(timeframe), 60);
         var tfMinutes = TimeframeToMinutes(timeframe);
         WaitForServerTime(quoteClient, 2000);
         var base_ = anchorBefore ?? ReadServerTime(quoteClient);
@@ -616,9 +616,9 @@ internal sealed partial class CymeRoHost
     {
         var downloadAsync = Refl.Method(quoteClient.GetType(), "DownloadQuoteHistoryAsync");
         if (downloadAsync == null) return new List<double>();
-        var tfType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Timeframe");
+        var tfType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Timeframe");
         if (tfType == null) return new List<double>();
-        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MicroQUAVERIANet1", Mt4TimeframeName(timeframe), 60);
+        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MT4ServerAPI", Mt4TimeframeName(timeframe), 60);
         var serverTime = ReadServerTime(quoteClient);
         var daysBack = Math.Max(30, (int)Math.Ceiling(count * TimeframeToMinutes(timeframe) / 1440.0) + 5);
         var from = serverTime.AddDays(-daysBack);
@@ -680,14 +680,14 @@ internal sealed partial class CymeRoHost
 
     private static List<double> Mt4RequestHistorySync(object quoteClient, string symbol, string timeframe, int count)
     {
-        var handlerType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.QuoteHistoryEventHandler");
+        var handlerType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.QuoteHistoryEventHandler");
         var evt = quoteClient.GetType().GetEvent("OnQuoteHistory");
         var requestMethod = quoteClient.GetType().GetMethods()
             .FirstOrDefault(m => m.Name == "RequestQuoteHistory" && m.GetParameters().Length == 4);
         if (handlerType == null || evt == null || requestMethod == null) return new List<double>();
-        var tfType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Timeframe");
+        var tfType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Timeframe");
         if (tfType == null) return new List<double>();
-        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MicroQUAVERIANet1", Mt4TimeframeName(timeframe), 60);
+        var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MT4ServerAPI", Mt4TimeframeName(timeframe), 60);
         // The range reaches back daysBack as in Mt4DownloadAsync, and count is capped at 32767
         // with no lower bound.
         var serverTime = ReadServerTime(quoteClient);

@@ -43,11 +43,11 @@ internal sealed partial class CymeRoHost
     /// <summary>Good-till-cancelled expiration for MT5 OrderSend/OrderModify; null when the type is missing.</summary>
     private static object? CreateMt5ExpirationGtc()
     {
-        var type = ResolveType("MicroQUAVERIANet2", "mtapi.mt5.Expiration");
+        var type = ResolveType("mt5api", "mtapi.mt5.Expiration");
         if (type == null)
             return null;
         var expiration = Activator.CreateInstance(type);
-        type.GetProperty("Type")?.SetValue(expiration, EnumValue("mtapi.mt5.ExpirationType, MicroQUAVERIANet2", "GTC", 0));
+        type.GetProperty("Type")?.SetValue(expiration, EnumValue("mtapi.mt5.ExpirationType, mt5api", "GTC", 0));
         return expiration;
     }
 
@@ -140,11 +140,11 @@ internal sealed partial class CymeRoHost
         // what was sent rather than only what it asked for.
         var orderComment = ResolveOrderComment(order, "PairsTrading");
         var orderMagic = ResolveOrderMagic(order, 234000L);
-        var orderType = EnumValue("mtapi.mt5.OrderType, MicroQUAVERIANet2", orderTypeName, 0);
-        var fillPolicy = EnumValue("mtapi.mt5.FillPolicy, MicroQUAVERIANet2", "Any", 0);
-        var tradeType = EnumValue("mtapi.mt5.TradeType, MicroQUAVERIANet2", "Transfer", 0);
+        var orderType = EnumValue("mtapi.mt5.OrderType, mt5api", orderTypeName, 0);
+        var fillPolicy = EnumValue("mtapi.mt5.FillPolicy, mt5api", "Any", 0);
+        var tradeType = EnumValue("mtapi.mt5.TradeType, mt5api", "Transfer", 0);
         var expiration = CreateMt5ExpirationGtc();
-        var placedType = EnumValue("mtapi.mt5.PlacedType, MicroQUAVERIANet2", "Manually", 0);
+        var placedType = EnumValue("mtapi.mt5.PlacedType, mt5api", "Manually", 0);
         // The overload is picked by name and a count of 15 parameters only, so the argument array
         // must follow its order: symbol, volume, price, type, sl, tp, 20, comment, magic, fill
         // policy, trade type, 0, expiration, 0, placed type.
@@ -250,7 +250,7 @@ internal sealed partial class CymeRoHost
         }
 
         var orderTypeName = ResolveModifyOrderType(modify, side);
-        var orderType = EnumValue("mtapi.mt5.OrderType, MicroQUAVERIANet2", orderTypeName, 0);
+        var orderType = EnumValue("mtapi.mt5.OrderType, mt5api", orderTypeName, 0);
         var expiration = CreateMt5ExpirationGtc();
         // As with OrderSend, the overload is matched by name and 11 parameters, so the array order
         // must follow it: ticket, symbol, volume, price, type, sl, tp, magic, 0, expiration,
@@ -318,7 +318,7 @@ internal sealed partial class CymeRoHost
         }
 
         var orderClient = GetMt4OrderClient(quoteClient);
-        var opType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Op")
+        var opType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Op")
             ?? throw new MissingMethodException("TradingAPI.MT4Server.Op not found.");
         // The op comes from the live order when ResolveMt4OrderOp gives a non-negative number.
         // Otherwise the name from ResolveModifyOrderType is parsed case-insensitively, and
@@ -411,11 +411,11 @@ internal sealed partial class CymeRoHost
 
         // The order type passed is the position's own side, "Sell" or "Buy", not the quote side.
         var closeTypeName = isSell ? "Sell" : "Buy";
-        var orderType = EnumValue("mtapi.mt5.OrderType, MicroQUAVERIANet2", closeTypeName, 0);
+        var orderType = EnumValue("mtapi.mt5.OrderType, mt5api", closeTypeName, 0);
         // Here the third argument to EnumValue is 3, where the send path passes 0 for the same
         // "Any" member.
-        var fillPolicy = EnumValue("mtapi.mt5.FillPolicy, MicroQUAVERIANet2", "Any", 3);
-        var placedType = EnumValue("mtapi.mt5.PlacedType, MicroQUAVERIANet2", "Manually", 0);
+        var fillPolicy = EnumValue("mtapi.mt5.FillPolicy, mt5api", "Any", 3);
+        var placedType = EnumValue("mtapi.mt5.PlacedType, mt5api", "Manually", 0);
         var method = api.GetType().GetMethods().FirstOrDefault(m => m.Name == "OrderClose" && m.GetParameters().Length == 11)
             ?? throw new MissingMethodException("MT5API.OrderClose overload not found.");
         Console.Error.WriteLine(
@@ -508,7 +508,7 @@ internal sealed partial class CymeRoHost
             return existing;
         }
 
-        var orderClientType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.OrderClient")
+        var orderClientType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.OrderClient")
             ?? throw new MissingMethodException("TradingAPI.MT4Server.OrderClient type not found.");
         var quoteType = quoteClient.GetType();
         object? created = null;
@@ -579,7 +579,7 @@ internal sealed partial class CymeRoHost
     /// </summary>
     private static object InvokeMt4OrderSend(object orderClient, string symbol, object op, double volume, double price, double sl, double tp, string comment, int magic)
     {
-        var placedType = EnumValue("TradingAPI.MT4Server.PlacedType, MicroQUAVERIANet1", "Client", 0);
+        var placedType = EnumValue("TradingAPI.MT4Server.PlacedType, MT4ServerAPI", "Client", 0);
         Exception? lastError = null;
         foreach (var method in orderClient.GetType().GetMethods().Where(m => m.Name == "OrderSend"))
         {
@@ -639,7 +639,7 @@ internal sealed partial class CymeRoHost
             price = TryMt4QuotePrice(quoteClient, symbol, side);
         }
         var orderClient = GetMt4OrderClient(quoteClient);
-        var op = EnumValue("TradingAPI.MT4Server.Op, MicroQUAVERIANet1", orderType, 0);
+        var op = EnumValue("TradingAPI.MT4Server.Op, MT4ServerAPI", orderType, 0);
         Console.Error.WriteLine(
             $"[order_send] MT4 {symbol} {orderType} vol={volume} price={price} sl={sl} tp={tp} comment=\"{orderComment}\" magic={orderMagic}");
         return Ok(new
@@ -711,7 +711,7 @@ internal sealed partial class CymeRoHost
         // The price falls back through OpenPrice, PriceOrder and Price, in that order.
         var price = Convert.ToDouble(GetMemberValue(existing, "OpenPrice") ?? GetMemberValue(existing, "PriceOrder") ?? GetMemberValue(existing, "Price") ?? 0d);
         var typeRaw = GetMemberValue(existing, "OrderType") ?? GetMemberValue(existing, "Type");
-        var mt5Op = ResolveType("MicroQUAVERIANet2", "mtapi.mt5.OrderType");
+        var mt5Op = ResolveType("mt5api", "mtapi.mt5.OrderType");
         if (typeRaw == null || mt5Op == null)
         {
             return Error("无法识别挂单类型");
@@ -726,7 +726,7 @@ internal sealed partial class CymeRoHost
             return Error("挂单手数或价格无效，无法撤销");
         }
 
-        var orderUpdateType = ResolveType("MicroQUAVERIANet2", "mtapi.mt5.OrderClientSafe")
+        var orderUpdateType = ResolveType("mt5api", "mtapi.mt5.OrderClientSafe")
             ?? throw new MissingMethodException("mtapi.mt5.OrderClientSafe not found.");
         // OrderClientSafe gets the API object as its only constructor argument, and its
         // 5-parameter OrderDelete is then called with ticket, type, symbol, volume and price.
@@ -779,7 +779,7 @@ internal sealed partial class CymeRoHost
             return Error("挂单类型、手数或价格无效，无法撤销");
         }
 
-        var opType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Op")
+        var opType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Op")
             ?? throw new MissingMethodException("TradingAPI.MT4Server.Op not found.");
         var op = Enum.ToObject(opType, opNumber);
         var orderClient = GetMt4OrderClient(quoteClient);

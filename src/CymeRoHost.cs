@@ -173,10 +173,9 @@ internal sealed partial class CymeRoHost
         StartPositionPushLoop();
     }
 
-    // ADR-007：反射目标只查 AssemblyRegistry 冻结类型；上层标识不变。
+    // 反射目标类型按（程序集名, 类型名）只解析一次并缓存。
     private static Type ResolveType(string assemblySimpleName, string fullTypeName)
     {
-        // ADR-007: 反射目标来自 AssemblyRegistry 冻结类型，只解析一次并缓存。
         return Refl.ResolveTypeCached(assemblySimpleName, fullTypeName, ResolveTypeUncached);
     }
 
@@ -256,7 +255,7 @@ internal sealed partial class CymeRoHost
         // A comma at position 0 leaves no type name, so such input skips straight to Type.GetType.
         if (comma > 0)
         {
-            // "Type.FullName, AssemblySimpleName" — match how ResolveAssemblyForSession validated.
+            // "Type.FullName, AssemblySimpleName".
             var typeName = n[..comma].Trim();
             var asmClause = n[(comma + 1)..].Trim();
             var rightComma = asmClause.IndexOf(',');
@@ -271,9 +270,9 @@ internal sealed partial class CymeRoHost
 
     private void RefreshApiTypes()
     {
-        _mt5Type = ResolveType("MicroQUAVERIANet2", "mtapi.mt5.MT5API");
-        _mt4QuoteClientType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.QuoteClient");
-        _mt4BrokerType = ResolveType("MicroQUAVERIANet1", "TradingAPI.MT4Server.Broker");
+        _mt5Type = ResolveType("mt5api", "mtapi.mt5.MT5API");
+        _mt4QuoteClientType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.QuoteClient");
+        _mt4BrokerType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.Broker");
         Console.Error.WriteLine($"[shield] types mt5={_mt5Type != null} mt4={_mt4QuoteClientType != null} broker={_mt4BrokerType != null}");
     }
 
