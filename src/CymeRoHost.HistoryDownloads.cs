@@ -27,7 +27,7 @@ using Microsoft.Win32;
 
 internal sealed partial class CymeRoHost
 {
-    // Ostatnie notowania MT4 wg klucza konto:symbol, z czasem odczytu (TickCount64).
+    // Last MT4 quotes keyed by account:symbol, with the time they were read (TickCount64).
     private static readonly ConcurrentDictionary<string, (double Bid, double Ask, long Tick)> _mt4QuoteCache = new();
 
     // MT5: stronicowane historiczne pobranie (server-time bars)
@@ -56,7 +56,7 @@ internal sealed partial class CymeRoHost
                 break;
             }
 
-            // kolejna strona konczy sie dzien przed najstarsza dotad zebrana swieca
+            // the next page ends the day before the oldest candle gathered so far
             var to2 = oldest.HasValue ? oldest.Value.Date.AddDays(-1) : to;
             if (to2.Year < 2000) break;
 
@@ -114,7 +114,7 @@ internal sealed partial class CymeRoHost
         }
     }
 
-    // MT5 ServerTime (wlasciwosc API, inaczej UtcNow)
+    // MT5 ServerTime (an API property, else UtcNow)
     private static DateTime GetMt5ServerTime(object api)
     {
         try
@@ -128,8 +128,8 @@ internal sealed partial class CymeRoHost
         return DateTime.UtcNow;
     }
 
-    // MT5: historia miesiac po miesiacu przez DownloadQuoteHistoryMonth.
-    // Zwraca kolumny Close.
+    // MT5: history month by month through DownloadQuoteHistoryMonth.
+    // Returns the Close column.
     private static List<double> Mt5DownloadHistoryMonth(object api, string symbol, string timeframe, int count)
     {
         var tfMinutes = TimeframeToMinutes(timeframe);
@@ -137,7 +137,7 @@ internal sealed partial class CymeRoHost
         // Each pass anchors on the same day of the month as now, stepping back one month per pass,
         // for at most 18 passes or until count bars are gathered.
         var now = DateTime.UtcNow;
-        // ladujemy maksymalnie ostatnie 18 miesiecy
+        // loads at most the last 18 months
         for (var offset = 0; offset < 18 && all.Count < count; offset++)
         {
             var dt = now.AddMonths(-offset);
@@ -176,7 +176,7 @@ internal sealed partial class CymeRoHost
         return new List<double>();
     }
 
-    // Normalizacja nazwy interwalu MT5 ("1H" -> "H1"); nieznany interwal daje "H1".
+    // Normalizes an MT5 timeframe name ("1H" -> "H1"); an unknown timeframe gives "H1".
     private static string Mt5BarName(string timeframe)
     {
         // The input is trimmed and upper-cased first, so " 1h " gives "H1"; a null timeframe and
@@ -196,7 +196,7 @@ internal sealed partial class CymeRoHost
         };
     }
 
-    // Jeden miesiac historii: najpierw miesiac jako string, potem jako int.
+    // One month of history: the month as a string first, then as an int.
     private static List<object> InvokeHistoryMonth(object api, string symbol, int year, int month, int day, int tfMinutes)
     {
         var mi = Refl.Method(api.GetType(), "DownloadQuoteHistoryMonth");
@@ -292,9 +292,9 @@ internal sealed partial class CymeRoHost
         catch { return new List<object>(); }
     }
 
-    // MT4 (TradingAPI): RequestQuoteHistory(symbol, tf, from, count) -> zdarzenie OnQuoteHistory.
-    // ZWRACA LISTE BAROW (nie zamkniec). Callers ekstrahuja Close.
-    // anchorBefore — punkt odniesienia zakresu; bez niego liczony od czasu serwera.
+    // MT4 (TradingAPI): RequestQuoteHistory(symbol, tf, from, count) -> the OnQuoteHistory event.
+    // Returns a list of bars (not closes); callers extract Close.
+    // anchorBefore is the range's reference point; without it the range counts from server time.
     private static List<object> Mt4RequestHistorySyncBars(object quoteClient, string symbol, string timeframe, int count, DateTime? anchorBefore = null)
     {
         var handlerType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.QuoteHistoryEventHandler");
@@ -312,11 +312,11 @@ internal sealed partial class CymeRoHost
         // Waits up to 1500 ms for the client to report a server time after the year 2000, so the
         // range is anchored on server time rather than a default value.
         WaitForServerTime(quoteClient, 1500);
-        var base_ = anchorBefore ?? ReadServerTime(quoteClient);
+        var anchor = anchorBefore ?? ReadServerTime(quoteClient);
         // Count is clamped to 10..32767 so it fits the short parameter, and the range starts cnt
         // bars before the anchor; for example, 100 H1 bars start 6000 minutes earlier.
         short cnt = (short)Math.Clamp(count, 10, 32767);
-        var from = base_.AddMinutes(-cnt * tfMinutes);
+        var from = anchor.AddMinutes(-cnt * tfMinutes);
 
         var done = new QuoteHistoryWaiter();
         var handler = BindQuoteHistoryHandler(done, handlerType);
@@ -341,7 +341,7 @@ internal sealed partial class CymeRoHost
     }
 
     // MT4: TradingAPI.DownloadQuoteHistory(symbol, Timeframe, DateTime from, int count).
-    // from = czas bazowy - count*tf; bary zbierane z wyniku i ze zdarzenia OnQuoteHistory.
+    // from = anchor - count*tf; bars are gathered from the result and from the OnQuoteHistory event.
     private static List<object> Mt4DownloadDirectBars(object quoteClient, string symbol, string timeframe, int count, DateTime? anchorBefore = null)
     {
         var handlerType = ResolveType("MT4ServerAPI", "TradingAPI.MT4Server.QuoteHistoryEventHandler");
@@ -358,12 +358,12 @@ internal sealed partial class CymeRoHost
         var tf = EnumValue("TradingAPI.MT4Server.Timeframe, MT4ServerAPI", Mt4TimeframeName(timeframe), 60);
         var tfMinutes = TimeframeToMinutes(timeframe);
         WaitForServerTime(quoteClient, 2000);
-        var base_ = anchorBefore ?? ReadServerTime(quoteClient);
-        // count przyciety do 10..5000 barow wstecz od czasu bazowego
+        var anchor = anchorBefore ?? ReadServerTime(quoteClient);
+        // count is clamped to 10..5000 bars back from the anchor
         var countShort = Math.Clamp(count, 10, 5000);
         // The start point is countShort bars before the anchor, so 500 H1 bars reach 30000 minutes
         // back.
-        var base_countShort = base_.AddMinutes(-countShort * tfMinutes);
+        var from = anchor.AddMinutes(-countShort * tfMinutes);
 
         var done = new QuoteHistoryWaiter();
         var handler = BindQuoteHistoryHandler(done, handlerType);
@@ -377,7 +377,7 @@ internal sealed partial class CymeRoHost
             {
                 // The first call passes 0 as the last argument; both its return value and any bars
                 // raised through OnQuoteHistory are collected.
-                rawResult = dl.Invoke(quoteClient, new object[] { symbol, tf, base_countShort, 0 });
+                rawResult = dl.Invoke(quoteClient, new object[] { symbol, tf, from, 0 });
             }
             catch (Exception
                 innerEx)
@@ -390,16 +390,16 @@ internal sealed partial class CymeRoHost
             // Returned bars are merged into the waiter keyed by BarTime, so a bar delivered both
             // as a return value and by the event is kept once.
             done.AddDedupByTime(EnumerateBars(rawResult), BarTime);
-            // oczekiwanie na zdarzenie rosnie z liczba barow, max 12 s
+            // the wait for the event grows with the bar count, at most 12 s
             done.Wait(Math.Min(12000, 3000 + countShort));
             // The first wait for 500 bars is 3500 ms; the retry runs only when both sources came
             // back empty, and afterwards the waiter gets a further 4000 ms.
             if (done.BarCount == 0 && rawLen <= 0)
             {
-                // brak danych — powtorz z jawnym count
+                // no data: repeat with an explicit count
                 try
                 {
-                    rawResult = dl.Invoke(quoteClient, new object[] { symbol, tf, base_countShort, countShort });
+                    rawResult = dl.Invoke(quoteClient, new object[] { symbol, tf, from, countShort });
                     done.AddDedupByTime(EnumerateBars(rawResult), BarTime);
                     done.Wait(4000);
                     rawLen = (rawResult as Array)?.Length ?? rawLen;
@@ -410,7 +410,7 @@ internal sealed partial class CymeRoHost
                 }
             }
 
-            Console.Error.WriteLine($"[get_rate_one] DownloadQuoteHistory {symbol} {timeframe} from={base_countShort:u} retRaw={rawLen} eventBars={done.BarCount}");
+            Console.Error.WriteLine($"[get_rate_one] DownloadQuoteHistory {symbol} {timeframe} from={from:u} retRaw={rawLen} eventBars={done.BarCount}");
             return done.SnapshotBars();
         }
         finally
@@ -422,14 +422,14 @@ internal sealed partial class CymeRoHost
         }
     }
 
-    // MT4: same zamkniecia z Mt4FetchBarsExact
+    // MT4: only the closes of Mt4FetchBarsExact
     private static List<double> Mt4FetchClosesExact(object quoteClient, string symbol, string timeframe, int count)
     {
         // Keeps only the Closes column of the OHLC series.
         return Mt4FetchBarsExact(quoteClient, symbol, timeframe, count).Closes;
     }
 
-    // Pelne OHLC z kolejnych wariantow pobrania, az zbierze sie co najmniej 30 barow
+    // Full OHLC from successive download variants, until at least 30 bars are gathered
     private static BarSeries Mt4FetchBarsExact(object quoteClient, string symbol, string timeframe, int count)
     {
         // Subscribing, warming the quote feed and waiting up to 2500 ms for server time all happen
@@ -443,14 +443,14 @@ internal sealed partial class CymeRoHost
         var attempts = new[]
         {
             ("download-direct", new Func<List<object>>(() => Mt4DownloadDirectBars(quoteClient, symbol, timeframe, count)), 0),
-            // RequestQuoteHistory – wariant fallback
+            // RequestQuoteHistory as the fallback variant
             ("request-history", new Func<List<object>>(() => Mt4RequestHistorySyncBars(quoteClient, symbol, timeframe, count)), 0),
         };
         // Frames of 1440 minutes and longer also get a month-history attempt at the end of the
         // list.
         if (tfMinutesFetch >= 1440)
         {
-            // D1 i wyzej: dodatkowo historia miesieczna
+            // D1 and above: month history as well
             attempts = attempts.Append(("month-history", new Func<List<object>>(() => Mt4DownloadMonthBars(quoteClient, symbol, timeframe, count)), 0)).ToArray();
         }
         var accum = new List<object>();
@@ -507,10 +507,10 @@ internal sealed partial class CymeRoHost
                 catch { }
             }
         }
-        return all; // surowe bary – przycinanie w ExtractOhlc
+        return all; // raw bars; ExtractOhlc trims them
     }
 
-    // Klucz cache = accountId + resolved
+    // Cache key = accountId + resolved
     private static string Mt4QuoteCacheKey(string accountId, string resolved)
         => (accountId + ":" + resolved).ToUpperInvariant();
 
@@ -518,7 +518,7 @@ internal sealed partial class CymeRoHost
     {
         bid = ask = 0;
         if (!_mt4QuoteCache.TryGetValue(cacheKey, out var hit)) return false;
-        // wpis wazny 350 ms — jeden GetQuote na wiele strategii naraz
+        // an entry is valid for 350 ms: one GetQuote serves many strategies at once
         if (Environment.TickCount64 - hit.Tick > 350) return false;
         // A fresh entry still reports false if either price is not positive.
         bid = hit.Bid;
@@ -536,14 +536,14 @@ internal sealed partial class CymeRoHost
         _mt4QuoteCache[cacheKey] = (bid, ask, Environment.TickCount64);
     }
 
-    // Jeden odczyt GetQuote z API. fast=true -> krotki timeout (gdy symbol juz prewarmed).
+    // One GetQuote read from the API. fast=true -> short timeout (when the symbol is already warmed up).
     private static bool TryMt4QuoteRead(object quoteClient, string resolved, out double bid, out double ask, bool fast)
     {
         bid = ask = 0;
         // A blank symbol returns false without touching the client.
         if (string.IsNullOrWhiteSpace(resolved)) return false;
 
-        // warmup (GetQuote + 120ms) to najwolniejszy krok — w fast path w ogole nie robimy
+        // the warmup (GetQuote + 120ms) is the slowest step, so the fast path skips it
         if (!fast)
         {
             Mt4WarmupQuote(quoteClient, resolved);
@@ -575,7 +575,7 @@ internal sealed partial class CymeRoHost
         return false;
     }
 
-    // Rozgrzanie feedu: GetQuote na kazdym przeciazeniu, potem 120ms przerwy.
+    // Warms the feed: GetQuote on every overload, then a 120ms pause.
     private static void Mt4WarmupQuote(object quoteClient, string symbol)
     {
         // Calls every GetQuote overload and discards both the results and any exceptions, so only
@@ -595,7 +595,7 @@ internal sealed partial class CymeRoHost
         Thread.Sleep(120);
     }
 
-    // Pierwszy z rozwiazanych symboli, ktory da co najmniej 50 zamkniec.
+    // The first resolved symbol that yields at least 50 closes.
     private static List<double> Mt4FetchCloses(object quoteClient, string symbol, string timeframe, int count)
     {
         // Tries at most four resolved symbol names from Mt4ResolvedCandidates, in order, and

@@ -230,20 +230,20 @@ internal sealed partial class CymeRoHost
                     && ps[3].ParameterType == typeof(bool))
                 {
                     var before = list.Count;
-                    object hkCloseTime;
+                    object closeTimeKind;
                     try
                     {
                         // The kind is found by name, falling back to its numeric value 1; if the
                         // parameter is not an enum both calls throw and the outer catch logs and
                         // moves on.
-                        hkCloseTime = Enum.Parse(ps[2].ParameterType, "CloseTime");
+                        closeTimeKind = Enum.Parse(ps[2].ParameterType, "CloseTime");
                     }
                     catch
                     {
-                        hkCloseTime = Enum.ToObject(ps[2].ParameterType, 1);
+                        closeTimeKind = Enum.ToObject(ps[2].ParameterType, 1);
                     }
 
-                    var raw1 = method.Invoke(api, new object?[] { from, to, hkCloseTime, false });
+                    var raw1 = method.Invoke(api, new object?[] { from, to, closeTimeKind, false });
                     AddBatch(raw1);
 
                     // Retries with the open-time kind and true only when the first call mapped no
