@@ -476,7 +476,7 @@ internal sealed partial class CymeRoHost
     }
 
     /// <summary>
-    /// Blocks the calling thread for Mt4QuoteFastRetryMs before Disconnect and for 100 ms after it.
+    /// Blocks the calling thread for 250 ms before Disconnect and for 100 ms after it.
     /// Every exception is swallowed, so a failed cleanup never hides the caller's own error.
     /// </summary>
     private static void SafeTryDisconnect(object? api)
@@ -484,7 +484,7 @@ internal sealed partial class CymeRoHost
         if (api is null) return;
         try
         {
-            Thread.Sleep(Mt4QuoteFastRetryMs);
+            Thread.Sleep(250);
             Refl.Method(api.GetType(), "Disconnect", Type.EmptyTypes)?.Invoke(api, null);
             Thread.Sleep(100);
         }

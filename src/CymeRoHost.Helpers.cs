@@ -405,7 +405,7 @@ internal sealed partial class CymeRoHost
             return;
         }
         int n = _failCount.AddOrUpdate(sessionId, 1, (_, v) => v + 1);
-        if (n >= 8)
+        if (n >= MAX_CONSECUTIVE_FAILS)
         {
             _circuitBroken[sessionId] = 1;
             Console.Error.WriteLine($"[CymeRo:warn] 熔断：连续失败 {n} 次 {sessionId}，停止重试");

@@ -519,7 +519,7 @@ internal sealed partial class CymeRoHost
         bid = ask = 0;
         if (!_mt4QuoteCache.TryGetValue(cacheKey, out var hit)) return false;
         // an entry is valid for 350 ms: one GetQuote serves many strategies at once
-        if (Environment.TickCount64 - hit.Tick > 350) return false;
+        if (Environment.TickCount64 - hit.Tick > Mt4QuoteCacheMs) return false;
         // A fresh entry still reports false if either price is not positive.
         bid = hit.Bid;
         ask = hit.Ask;

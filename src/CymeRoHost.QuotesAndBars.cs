@@ -224,9 +224,9 @@ internal sealed partial class CymeRoHost
         // When the resolver returns null, the raw name is queried as given.
         resolved = Mt5ResolveSymbol(session.Api, symbol) ?? symbol;
         TryInvoke(session.Api, "Subscribe", resolved);
-        // The first attempt passes Mt4QuoteCacheMs as a wait when retry is on. The second attempt
+        // The first attempt passes 350 ms as a wait when retry is on. The second attempt
         // passes 0, which makes TryMt5InvokeGetQuote use the one-argument GetQuote overload.
-        var waitMs = retry ? Mt4QuoteCacheMs : 0;
+        var waitMs = retry ? 350 : 0;
         if (TryMt5InvokeGetQuote(session.Api, resolved, waitMs, out bid, out ask) ||
             TryMt5InvokeGetQuote(session.Api, resolved, 0, out bid, out ask))
         {
@@ -264,7 +264,7 @@ internal sealed partial class CymeRoHost
     /// </summary>
     private static bool TryMt5GetQuoteBidAsk(object api, string symbol, out double bid, out double ask)
     {
-        if (TryMt5InvokeGetQuote(api, symbol, Mt4QuoteCacheMs, out bid, out ask))
+        if (TryMt5InvokeGetQuote(api, symbol, 350, out bid, out ask))
         {
             return true;
         }
@@ -535,8 +535,8 @@ internal sealed partial class CymeRoHost
             var mt5Bars = TrimBarSeries(Mt5FetchBars(api, mt5Resolved, timeframe, count, deadline) ?? new BarSeries(), count, timeframe);
 
             // Polling runs only for requests of 100 bars or more that returned some bars, but
-            // fewer than Math.Min(FastScanMinGainMs, count).
-            if (count >= 100 && mt5Bars.Closes.Count > 0 && mt5Bars.Closes.Count < Math.Min(FastScanMinGainMs, count))
+            // fewer than Math.Min(80, count).
+            if (count >= 100 && mt5Bars.Closes.Count > 0 && mt5Bars.Closes.Count < Math.Min(80, count))
             {
                 var pollDeadline = deadline;
                 var retries = 0;
