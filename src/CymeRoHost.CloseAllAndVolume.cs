@@ -165,19 +165,19 @@ internal sealed partial class CymeRoHost
     private object Mt5OrderCloseAllAsync(object api, List<Dictionary<string, object?>> positions)
     {
         // The enum arguments are built once, before the loop, and shared by every close request.
-        object fp = (object)EnumValue(
+        object fp = EnumValue(
             "mtapi.mt5.FillPolicy, mt5api",
             "Any",
             3);
-        object placed = (object)EnumValue(
+        object placed = EnumValue(
             "mtapi.mt5.PlacedType, mt5api",
             "Manually",
             0);
-        object buyT = (object)EnumValue(
+        object buyT = EnumValue(
             "mtapi.mt5.OrderType, mt5api",
             "Buy",
             0);
-        object sellT = (object)EnumValue(
+        object sellT = EnumValue(
             "mtapi.mt5.OrderType, mt5api",
             "Sell",
             1);

@@ -295,7 +295,7 @@ internal sealed partial class CymeRoHost
         // log line.
         endpoints = SortEndpointsByPing(endpoints, isMt5: true, perHostTimeoutMs: 400);
         var best = endpoints[0];
-        Console.Error.WriteLine($"[connect] sorted {(int)sw.ElapsedMilliseconds}ms n={endpoints.Count} best={best.Host}:{best.Port}");
+        Console.Error.WriteLine($"[connect] sorted {sw.ElapsedMilliseconds}ms n={endpoints.Count} best={best.Host}:{best.Port}");
 
         // The top three ranked endpoints are tried with the full timeout. On success, symbol
         // priming runs on a background task that is not awaited, and the heal data and circuit
